@@ -1,0 +1,12 @@
+static class ApplicationConfiguration
+{
+    /// <summary>
+    /// Call before any form is created; these settings cannot be changed afterwards.
+    /// </summary>
+    public static void Initialize()
+    {
+        System.Windows.Forms.Application.EnableVisualStyles();
+        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
+    }
+}
