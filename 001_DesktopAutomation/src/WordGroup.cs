@@ -1,0 +1,3 @@
+namespace DesktopAutomation;
+
+public readonly record struct WordGroup(Region Area, string Text);
