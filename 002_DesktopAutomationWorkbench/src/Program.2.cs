@@ -11,6 +11,7 @@ internal sealed partial class WorkbenchForm : Form
         SuspendLayout();
         BuildLayout();
         ResumeLayout();
+        RefreshGlyphs();
         Shown += (_, _) => RefreshWindows(silent: true);
         // The timer stops itself, so each burst of changes gives a single UpdateMask call.
         previewTimer.Tick += (_, _) => { previewTimer.Stop(); UpdateMask(); };
@@ -68,6 +69,10 @@ internal sealed partial class WorkbenchForm : Form
             case Keys.S:
                 e.SuppressKeyPress = true;
                 RunAction(() => SaveDictionary(false));
+                break;
+            case Keys.H when e.Shift:
+                e.SuppressKeyPress = true;
+                ToggleTitleBar();
                 break;
         }
     }

@@ -1,4 +1,3 @@
-using DesktopAutomation.Vision;
 using System.Text.Json;
 
 namespace DesktopAutomation.Workbench;
@@ -278,8 +277,12 @@ internal sealed partial class WorkbenchForm : Form
     private static Label Caption(string text) => new() { Text = text, Dock = DockStyle.Fill, ForeColor = Subtle, TextAlign = ContentAlignment.MiddleLeft, UseMnemonic = false, AutoEllipsis = true };
     private static Label FlowCaption(string text) => new() { Text = text, AutoSize = true, ForeColor = Subtle, Margin = new Padding(0, 8, 5, 0) };
     private static FlowLayoutPanel Flow() => new() { Dock = DockStyle.Fill, Margin = Padding.Empty, WrapContents = false };
-    private Button ActionButton(string text, Action? action, bool primary = false, bool compact = false)
+    /// <summary>
+    /// emphasized draws the button as primary; secondary names the default look.
+    /// </summary>
+    private Button ActionButton(string text, Action? action = null, bool primary = false, bool compact = false, bool secondary = false, bool emphasized = false)
     {
+        primary |= emphasized && !secondary;
         var button = new Button
         {
             Text = text,

@@ -54,17 +54,17 @@ internal sealed partial class WorkbenchForm : Form
         // expression for the mode's default draft.
         changing = true; try { ReadRecognitionSettings(); } finally { changing = false; }
         var actions = Flow(); actions.FlowDirection = FlowDirection.RightToLeft;
-        // When background recognition is checked, the stored value carries the "@背景" suffix. If
-        // validation fails, the dialog stays open because DialogResult is never set. The suffixed
-        // text is written under the guard so the draft keeps the bare expression.
-        var apply = ActionButton("应用", null, true); apply.Click += (_, _) => { var value = background.Checked ? $"{color.Text.Trim()}@背景" : color.Text.Trim(); try { ValidateSearchColor(value); } catch (Exception ex) { SetStatus(ex.Message, true); return; } changing = true; try { color.Text = value; } finally { changing = false; } dialog.DialogResult = DialogResult.OK; };
+        // When background recognition is checked, the stored value carries the "b@" prefix that the
+        // session reads. If validation fails, the dialog stays open because DialogResult is never
+        // set. The prefixed text is written under the guard so the draft keeps the bare expression.
+        var apply = ActionButton("应用", null, true); apply.Click += (_, _) => { var value = background.Checked ? $"b@{color.Text.Trim()}" : color.Text.Trim(); try { ValidateSearchColor(value); } catch (Exception ex) { SetStatus(ex.Message, true); return; } changing = true; try { color.Text = value; } finally { changing = false; } dialog.DialogResult = DialogResult.OK; };
         var cancel = ActionButton("取消"); cancel.DialogResult = DialogResult.Cancel; actions.Controls.AddRange(new Control[] { cancel, apply }); grid.Controls.Add(actions, 0, 7);
         dialog.AcceptButton = apply; dialog.CancelButton = cancel; if (dialog.ShowDialog(this) != DialogResult.OK) return;
         preciseRecognition = precise.Checked;
         configuredRecognition = true;
         similarityInput.Value = similarity.Value;
-        // colorInput receives the text with any "@背景" suffix. ReadRecognitionSettings splits it
-        // off again at the first '@'.
+        // colorInput receives the text with any "b@" prefix. ReadRecognitionSettings strips it
+        // off again.
         colorInput.Text = color.Text.Trim(); QueuePreview(); SetStatus(preciseRecognition ? "已应用颜色与精准识别设置。" : "已应用颜色与常规识别设置。");
         void SyncGrayFromRule(TrackBar trackGray, NumericUpDown trackTolerance, bool sync)
         {
@@ -79,7 +79,7 @@ internal sealed partial class WorkbenchForm : Form
         }
         void ReadRecognitionSettings()
         {
-            var expression = colorInput.Text.Trim(); var colorSearch = expression.Contains('@'); var colorValue = colorSearch ? expression[..expression.IndexOf('@')] : expression;
+            var expression = colorInput.Text.Trim(); var colorSearch = expression.StartsWith("b@", StringComparison.OrdinalIgnoreCase); var colorValue = colorSearch ? expression[2..].Trim() : expression;
             if (TryReadGrayRule(colorValue, out int trackGray, out int trackTolerance)) { format.SelectedIndex = 2; gray.Value = trackGray; tolerance.Value = trackTolerance; }
             else if (colorValue.Contains('.')) { format.SelectedIndex = 1; }
             else { format.SelectedIndex = 0; }
@@ -161,7 +161,7 @@ internal sealed partial class WorkbenchForm : Form
         refreshSourceButton = ActionButton("刷新", null, false, true);
         refreshSourceButton.AccessibleName = "刷新当前图片";
         refreshSourceButton.Enabled = false;
-        refreshSourceButton.Click += async (_, _) => await RefreshSource();
+        refreshSourceButton.Click += async (_, _) => await RefreshImage();
         return refreshSourceButton;
     }
 

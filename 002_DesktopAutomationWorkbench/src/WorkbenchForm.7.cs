@@ -215,8 +215,7 @@ internal sealed partial class WorkbenchForm : Form
             // (13,18) give "3|-2|" followed by that pixel's colour. Invariant formatting keeps the
             // minus sign fixed.
             offsets = string.Join(',', owner.sampled.Skip(1).Select(point =>
-                FormattableString.Invariant($"{point.X - first.X}|{point.Y - first.Y}|" +
-                    Rgb(owner.image.GetPixel(point.X, point.Y)))));
+                FormattableString.Invariant($"{point.X - first.X}|{point.Y - first.Y}|{Rgb(owner.image.GetPixel(point.X, point.Y))}")));
         }
 
         private void Pick()

@@ -46,14 +46,14 @@ internal sealed partial class WorkbenchForm : Form
                 groups = found;
                 // Outlines must keep the same order as the rows added to hits, because
                 // OnHitSelectionChanged indexes Outlines by list position.
-                preview.Outlines = found.Select<WordGroup, Rectangle>(x => x.Area).ToArray();
+                preview.Outlines = found.Select<WordGroup, Rectangle>(x => new(x.Area.X, x.Area.Y, x.Area.Width, x.Area.Height)).ToArray();
                 hits.BeginUpdate();
 
                 try
                 {
                     foreach (WordGroup item in groups)
                     {
-                        Rectangle area = item.Area;
+                        Rectangle area = new(item.Area.X, item.Area.Y, item.Area.Width, item.Area.Height);
                         // An empty recognized text is shown as a dash so the row is not blank.
                         hits.Items.Add(new ListViewItem([
                             item.Text.Length == 0 ? "—" : SingleLine(item.Text),

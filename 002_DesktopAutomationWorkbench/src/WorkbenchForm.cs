@@ -16,9 +16,9 @@ sealed partial class WorkbenchForm : Form {
     /// 4096 × 4096 pixels.
     /// </summary>
     const int MaxImagePixels = 16_777_216;
-    readonly ImageVisionSession vision;
-    readonly System.Windows.Forms.Timer previewTimer;
-    readonly List<Point> sampled;
+    readonly ImageVisionSession vision = new();
+    readonly System.Windows.Forms.Timer previewTimer = new() { Interval = 150 };
+    readonly List<Point> sampled = [];
     Bitmap? image;
     Rectangle selection;
     bool dirty;
@@ -26,32 +26,36 @@ sealed partial class WorkbenchForm : Form {
     bool capturing;
     Task<(byte[], CaptureBackend, Rectangle?)>? nativeCapture;
     int imageRevision;
-    readonly TextBox glyphSearch;
-    IReadOnlyList<GlyphEntry>? glyphEntries;
+    readonly TextBox glyphSearch = new() { Dock = DockStyle.Fill, AccessibleName = "搜索字库", Margin = new Padding(0, 4, 4, 2) };
+    IReadOnlyList<GlyphEntry>? glyphEntries = [];
     bool refreshingGlyphs;
     bool updatingDictionarySlot;
-    readonly ImageCanvas sourceCanvas;
-    readonly ImageCanvas maskCanvas;
-    readonly ImageCanvas glyphCanvas;
-    readonly ComboBox windows;
-    readonly ComboBox backends;
-    readonly TextBox colorInput;
-    readonly NumericUpDown similarityInput;
-    readonly CheckBox pickPixels;
-    readonly Label sourceInfo;
-    readonly Label maskInfo;
-    readonly Label glyphInfo;
-    readonly Label status;
-    readonly Label pointerInfo;
-    readonly ListView samples;
-    readonly ListView glyphs;
-    readonly TextBox glyphInput;
-    readonly TextBox testInput;
-    readonly TextBox output;
-    readonly CheckBox autoBackup;
+    readonly ImageCanvas sourceCanvas = new("打开图片或抓取目标窗口") { SelectableImage = true };
+    readonly ImageCanvas maskCanvas = new("选区的二值化结果");
+    readonly ImageCanvas glyphCanvas = new("选择字形查看点阵");
+    readonly ComboBox windows = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 300, Margin = new Padding(0, 4, 6, 2) };
+    readonly ComboBox backends = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 92, Margin = new Padding(0, 4, 6, 2) };
+    readonly TextBox colorInput = new() { Text = "000000-000000", Width = 210, Margin = new Padding(0, 4, 8, 2) };
+    readonly NumericUpDown similarityInput = new() {
+        Minimum = 0.01M, Maximum = 1.00M, DecimalPlaces = 2, Increment = 0.01M, Value = 1.00M, Width = 62, Margin = new Padding(0, 4, 0, 2)
+    };
+    readonly CheckBox pickPixels = new() { Text = "取色", AutoSize = true };
+    readonly Label sourceInfo = Caption("");
+    readonly Label maskInfo = Caption("");
+    readonly Label glyphInfo = Caption("");
+    readonly Label status = Caption("载入示例或打开图片开始。");
+    readonly Label pointerInfo = Caption("");
+    readonly ListView samples = ListTable();
+    readonly ListView glyphs = ListTable();
+    readonly TextBox glyphInput = new() { Dock = DockStyle.Fill, AccessibleName = "字形文字", Margin = new Padding(0, 4, 0, 2) };
+    readonly TextBox testInput = new() { Dock = DockStyle.Fill, AccessibleName = "待找文字", Margin = new Padding(0, 4, 6, 2) };
+    readonly TextBox output = new() {
+        Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Color.White
+    };
+    readonly CheckBox autoBackup = new() { Text = "自动备份（保存时保留被替换的文件为 .bak）", AutoSize = true, Checked = true };
     Button? captureButton;
     const string ProtectedDictionaryExtension = ".wdict";
-    readonly Dictionary<int, DictionarySlotState> dictionarySlots;
+    readonly Dictionary<int, DictionarySlotState> dictionarySlots = [];
     ComboBox? dictionarySlotSelector;
     int currentDictionarySlot;
     bool checkingLibraryClose;
@@ -240,44 +244,18 @@ sealed partial class WorkbenchForm : Form {
         root.Controls.Add(actions, 0, 2);
         dialog.AcceptButton = lookup;
         dialog.CancelButton = close;
-        WindowInformation? selected = null;
-        bool minimized = false;
-
-        void Refresh() {
-            // Assigning Text re-enters Refresh through TextChanged once. The second pass finds the
-            // text already normalised, so no further event fires.
-            if (!hexadecimal.Checked) input.Text = input.Text.Trim().ToUpperInvariant();
-            nint handle = ParseWindowHandle(input.Text, hexadecimal.Checked);
-            // A zero handle means unparsable or empty input, so no lookup is made.
-            selected = handle == 0 ? null : WindowCatalog.Lookup(handle);
-            use.Enabled = selected is { AssociatedWindow: not null };
-            data.Text = selected is { } chosen ? Properties(chosen, minimized) : "";
-        }
-
-        input.TextChanged += (_, _) => Refresh();
-        hexadecimal.CheckedChanged += (_, _) => Refresh();
-        lookup.Click += (_, _) => Refresh();
-        use.Click += (_, _) => {
-            if (selected is { AssociatedWindow: { } window } chosen) {
-                // The target list is keyed by top-level handle. An existing entry is reused;
-                // otherwise a new one is inserted first.
-                int topLevel = TopLevel(window).ToInt32();
-                WindowChoice? current = windows.Items.Cast<WindowChoice>()
-                    .FirstOrDefault(choice => choice.Handle == topLevel);
-                if (current == null) {
-                    current = new WindowChoice { Description = chosen.Title, Handle = topLevel };
-                    windows.Items.Insert(0, current);
-                }
-                windows.SelectedItem = current;
-                SetStatus("窗口已设为抓图目标。", false);
-                dialog.Close();
-            }
+        var lookUp = new WindowHandleLookup {
+            use = use, input = input, hexadecimal = hexadecimal, data = data, owner = this, dialog = dialog
         };
+        input.TextChanged += lookUp.OnInputChanged;
+        hexadecimal.CheckedChanged += lookUp.OnHexadecimalChanged;
+        lookup.Click += lookUp.OnLookUpClick;
+        use.Click += lookUp.OnUseClick;
         // The 0x prefix makes the preset parse as hex whatever the checkbox says.
         if (windows.SelectedItem is WindowChoice { Handle: not 0 } current) {
             input.Text = $"0x{current.Handle:X}";
         }
-        Refresh();
+        lookUp.LookUp();
         dialog.ShowDialog(this);
     }
 
@@ -503,74 +481,18 @@ sealed partial class WorkbenchForm : Form {
             SetStatus("颜色表达式已复制。", false);
         }, false, false));
         var apply = ActionButton("填入二值化", null, true, false);
-        apply.Click += (_, _) => {
-            hueThreshold.Enabled = hueCheck.Checked;
-            saturationThreshold.Enabled = saturationCheck.Checked;
-            brightnessThreshold.Enabled = brightnessCheck.Checked;
-            grayThreshold.Enabled = grayCheck.Checked;
-            rgbThreshold.Enabled = rgbCheck.Checked;
-            // The list index is twice the component value, so hue 30 selects index 60.
-            hueThreshold.SelectedIndex = initial.Hue * 2;
-            saturationThreshold.SelectedIndex = initial.Saturation * 2;
-            brightnessThreshold.SelectedIndex = initial.Brightness * 2;
-            grayThreshold.SelectedIndex = initial.Gray * 2;
-            var rgbBoxes = new[] { red, green, blue };
-            for (int i = 0; i < 3; i++) {
-                // A zero alpha means no similarity, so the RGB boxes are switched off instead of
-                // filled.
-                if (initial.Rgb.A == 0) {
-                    rgbBoxes[i].Enabled = false;
-                    continue;
-                }
-                // An RGB box that is already enabled keeps its current range. Otherwise the range
-                // is 90 wide, starting 45 below the component and clamped to 0..255. The shift
-                // picks red, green and blue for i = 0, 1, 2. Component 20 gives 0..90 and
-                // component 230 gives 185..255.
-                int lower = rgbBoxes[i].Enabled
-                    ? (int)rgbBoxes[i].Minimum
-                    : Math.Clamp((initial.Rgb.ToArgb() >> ((2 - i) * 8) & 255) - 45, 0, 255);
-                int upper = rgbBoxes[i].Enabled
-                    ? (int)rgbBoxes[i].Maximum
-                    : Math.Clamp(lower + 90, 0, 255);
-                rgbBoxes[i].Minimum = lower;
-                rgbBoxes[i].Maximum = upper;
-                rgbBoxes[i].Value = lower;
-            }
-            rgbCheck.Checked = preciseRecognition || configuredRecognition;
-            dialog.Close();
-        };
         actions.Controls.Add(apply);
         root.Controls.Add(actions, 0, 4);
 
-        void Refresh() {
-            var original = value.Text;
-            // TryParseInitialColor writes back into the captured parameter `initial`, so the copy,
-            // format and fill-in handlers always read the most recently parsed colour rather than
-            // the one passed in.
-            bool accepted = TryParseInitialColor(ref original, out initial);
-            value.Text = original;
-            // The alpha channel of initial.Rgb carries the similarity written into the expression,
-            // not transparency, so the swatch forces it opaque.
-            swatch.BackColor = Color.FromArgb(255, initial.Rgb);
-            description.ForeColor = accepted ? Ink : Color.Firebrick;
-            description.Text = accepted
-                ? $"R {initial.Rgb.R} G {initial.Rgb.G} B {initial.Rgb.B} H {initial.Hue} S {initial.Saturation}% V {initial.Brightness}%"
-                : "色值需为六位十六进制；二值化阈值使用点均值。";
-            expression.Text = accepted
-                ? $"{Rgb(initial.Rgb)},相似度{initial.Rgb.A}" +
-                  (preciseRecognition || configuredRecognition ? ",精确" : "")
-                : "";
-            apply.Enabled = accepted;
-        }
-        value.TextChanged += (_, _) => Refresh();
-        // Similarity is never written below 50 and has no decimals. The RGB form repeats the
-        // colour on both sides of the bar, so FF8000 at similarity 80 gives "颜色,ff8000|ff8000,80".
-        format.SelectedIndexChanged += (_, _) => expression.Text = format.SelectedIndex switch {
-            1 => $"颜色HSV,{initial.Hue},{initial.Saturation},{initial.Brightness},{Math.Max(similarityInput.Value, 50):0}",
-            2 => $"颜色灰度,{initial.Gray},{Math.Max(similarityInput.Value, 50):0}",
-            _ => $"颜色,{Convert.ToHexString([initial.Rgb.R, initial.Rgb.G, initial.Rgb.B]).ToLowerInvariant()}|{initial.Rgb.ToArgb() & 0xffffff:x6},{Math.Max(similarityInput.Value, 50):0}{(preciseRecognition || configuredRecognition ? ",精确" : "")}"
+        // ColorValueEditor writes the expression for the chosen format; applying fills 前景色.
+        var editor = new ColorValueEditor {
+            expression = expression, owner = this, dialog = dialog, value = value,
+            description = description, swatch = swatch, apply = apply, initial = initial, format = format
         };
-        Refresh();
+        apply.Click += editor.OnApplyClick;
+        value.TextChanged += editor.OnValueChanged;
+        format.SelectedIndexChanged += editor.OnFormatChanged;
+        editor.UpdateExpression();
         dialog.ShowDialog(this);
     }
 }
