@@ -3,6 +3,7 @@ using System.Diagnostics;
 namespace DesktopAutomation.Tests;
 
 /// <summary>Captures an X client under the display the tests run on (xvfb-run).</summary>
+[Collection("Desktop")]
 public class DesktopSessionTests
 {
     private static string Run(string file, string arguments)

@@ -1,0 +1,68 @@
+using System.Diagnostics;
+using System.Reflection;
+using DesktopAutomation.Workbench;
+
+namespace DesktopAutomation.Tests.Workbench;
+
+/// <summary>Reaches the workbench form's private members, as its own handlers call them.</summary>
+internal static class Reach
+{
+    private const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+    public static object? Call(this object target, string name, params object?[] arguments)
+    {
+        var type = target as Type ?? target.GetType();
+        var method = type.GetMethods(All).Single(candidate => candidate.Name == name && candidate.GetParameters().Length == arguments.Length);
+        try { return method.Invoke(target is Type ? null : target, arguments); }
+        catch (TargetInvocationException error) { throw error.InnerException!; }
+    }
+
+    public static T Get<T>(this object target, string name) =>
+        (T)(target.GetType().GetField(name, All)?.GetValue(target) ?? target.GetType().GetProperty(name, All)!.GetValue(target))!;
+
+    public static void Set(this object target, string name, object? value) => target.GetType().GetField(name, All)!.SetValue(target, value);
+
+    /// <summary>One of the form's private helper classes, its fields set as the form sets them.</summary>
+    public static object New(string name, params (string Field, object Value)[] fields)
+    {
+        var helper = Activator.CreateInstance(typeof(WorkbenchForm).GetNestedType(name, All)!)!;
+        foreach (var (field, value) in fields) helper.Set(field, value);
+        return helper;
+    }
+
+    /// <summary>A shown workbench with the example image loaded.</summary>
+    public static WorkbenchForm Example()
+    {
+        var form = new WorkbenchForm();
+        form.Show();
+        form.Call("SetExample");
+        Pump();
+        return form;
+    }
+
+    public static void Pump(int milliseconds = 50)
+    {
+        var until = Stopwatch.StartNew();
+        do Application.DoEvents(); while (until.ElapsedMilliseconds < milliseconds);
+    }
+
+    /// <summary>Waits for the form's async work, pumping the messages its continuations post.</summary>
+    public static void Await(object? task)
+    {
+        var work = (Task)task!;
+        while (!work.IsCompleted) Application.DoEvents();
+        work.GetAwaiter().GetResult();
+    }
+
+    public static string Status(this WorkbenchForm form) => form.Get<Label>("status").Text;
+
+    /// <summary>An X client to capture and pick: xeyes, with its window id.</summary>
+    public static (Process Process, IntPtr Window) Eyes()
+    {
+        var eyes = Process.Start("xeyes", "-geometry 120x90+20+20")!;
+        using var search = Process.Start(new ProcessStartInfo("xdotool", "search --sync --class xeyes") { RedirectStandardOutput = true, UseShellExecute = false })!;
+        var window = search.StandardOutput.ReadToEnd().Split('\n')[0];
+        search.WaitForExit();
+        return (eyes, new IntPtr(long.Parse(window)));
+    }
+}
