@@ -75,16 +75,35 @@ namespace DesktopAutomation.Workbench
 
         extension(Rfc2898DeriveBytes)
         {
-            /// <summary>PBKDF2 over the UTF-8 bytes of the password, as .NET 8 derives it.</summary>
+            /// <summary>
+            /// PBKDF2 (RFC 8018) over the UTF-8 bytes of the password, as .NET 8 derives it; net48's
+            /// Rfc2898DeriveBytes refuses salts under eight bytes, which .NET 8 takes.
+            /// </summary>
             public static void Pbkdf2(ReadOnlySpan<char> password, ReadOnlySpan<byte> salt, Span<byte> destination, int iterations, HashAlgorithmName hashAlgorithm)
             {
+                if (iterations <= 0) throw new ArgumentOutOfRangeException(nameof(iterations));
                 var secret = Encoding.UTF8.GetBytes(password.ToArray());
+                var saltBytes = salt.ToArray();
                 try
                 {
-                    using var derive = new Rfc2898DeriveBytes(secret, salt.ToArray(), iterations, hashAlgorithm);
-                    var key = derive.GetBytes(destination.Length);
-                    key.CopyTo(destination);
-                    CryptographicOperations.ZeroMemory(key);
+                    using var hmac = IncrementalHash.CreateHMAC(hashAlgorithm, secret);
+                    for (int block = 1, offset = 0; offset < destination.Length; block++)
+                    {
+                        hmac.AppendData(saltBytes);
+                        hmac.AppendData([(byte)(block >> 24), (byte)(block >> 16), (byte)(block >> 8), (byte)block]);
+                        var round = hmac.GetHashAndReset();
+                        var sum = (byte[])round.Clone();
+                        for (var iteration = 1; iteration < iterations; iteration++)
+                        {
+                            hmac.AppendData(round);
+                            round = hmac.GetHashAndReset();
+                            for (var index = 0; index < sum.Length; index++) sum[index] ^= round[index];
+                        }
+                        var count = Math.Min(sum.Length, destination.Length - offset);
+                        sum.AsSpan(0, count).CopyTo(destination[offset..]);
+                        offset += count;
+                        CryptographicOperations.ZeroMemory(sum);
+                    }
                 }
                 finally
                 {
