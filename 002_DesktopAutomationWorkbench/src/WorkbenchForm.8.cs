@@ -101,10 +101,11 @@ sealed partial class WorkbenchForm : Form
 
         static int[] ReadOpaquePixels(Bitmap source)
         {
-            // Cloning to 32bpp ARGB makes each pixel exactly one int whatever the source format,
-            // so pixels[y * width + x] addresses it.
+            // Locking as 32bpp ARGB makes each pixel exactly one int whatever the source format,
+            // so pixels[y * width + x] addresses it. The lock names the format because libgdiplus
+            // keeps the source format when cloning.
             using var copy = source.Clone(new(Point.Empty, source.Size), PixelFormat.Format32bppArgb);
-            var data = copy.LockBits(new(Point.Empty, copy.Size), ImageLockMode.ReadOnly, copy.PixelFormat);
+            var data = copy.LockBits(new(Point.Empty, copy.Size), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
             var pixels = new int[copy.Width * copy.Height];
             try
             {

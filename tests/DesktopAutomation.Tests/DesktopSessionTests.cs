@@ -6,21 +6,12 @@ namespace DesktopAutomation.Tests;
 [Collection("Desktop")]
 public class DesktopSessionTests
 {
-    private static string Run(string file, string arguments)
-    {
-        using var process = Process.Start(new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true, UseShellExecute = false })!;
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return output;
-    }
-
     [Fact]
     public void EveryBackendCapturesTheClientArea()
     {
-        using var eyes = Process.Start("xeyes", "-geometry 120x90+10+10")!;
+        var (eyes, window) = Workbench.Reach.Eyes();
         try
         {
-            var window = new IntPtr(long.Parse(Run("xdotool", "search --sync --class xeyes").Split('\n')[0]));
             foreach (var backend in Enum.GetValues(typeof(CaptureBackend)).Cast<CaptureBackend>())
             {
                 using var session = new DesktopSession(window, eyes.Id, backend);

@@ -18,7 +18,7 @@ internal static class Reach
     }
 
     public static T Get<T>(this object target, string name) =>
-        (T)(target.GetType().GetField(name, All)?.GetValue(target) ?? target.GetType().GetProperty(name, All)!.GetValue(target))!;
+        (T)(target.GetType().GetField(name, All) is { } field ? field.GetValue(target) : target.GetType().GetProperty(name, All)!.GetValue(target))!;
 
     public static void Set(this object target, string name, object? value) => target.GetType().GetField(name, All)!.SetValue(target, value);
 
@@ -59,8 +59,9 @@ internal static class Reach
     /// <summary>An X client to capture and pick: xeyes, with its window id.</summary>
     public static (Process Process, IntPtr Window) Eyes()
     {
-        var eyes = Process.Start("xeyes", "-geometry 120x90+20+20")!;
-        using var search = Process.Start(new ProcessStartInfo("xdotool", "search --sync --class xeyes") { RedirectStandardOutput = true, UseShellExecute = false })!;
+        var name = "eyes" + Guid.NewGuid().ToString("N");
+        var eyes = Process.Start("xeyes", "-geometry 120x90+20+20 -name " + name)!;
+        using var search = Process.Start(new ProcessStartInfo("xdotool", "search --sync --classname " + name) { RedirectStandardOutput = true, UseShellExecute = false })!;
         var window = search.StandardOutput.ReadToEnd().Split('\n')[0];
         search.WaitForExit();
         return (eyes, new IntPtr(long.Parse(window)));

@@ -44,7 +44,8 @@ public class WorkbenchTests : IDisposable
             using var form = new WorkbenchForm();
             form.Show();
             var choice = WindowPicker.GetWindowAt(new Point(60, 60))!;
-            Assert.Equal(new WindowChoice(window, eyes.Id, "xeyes"), choice);
+            Assert.Equal(window, choice.Handle);
+            Assert.Equal(eyes.Id, choice.ProcessId);
             using var dialog = new Form();
             var data = new TextBox();
             var lookUp = Reach.New("WindowHandleLookup", ("use", new Button()), ("input", new TextBox { Text = $"0x{window.ToInt64():X}" }),

@@ -1,0 +1,50 @@
+using System.Diagnostics;
+using DesktopAutomation.Workbench;
+
+namespace DesktopAutomation.Tests.Workbench;
+
+[Collection("Desktop")]
+public class DesktopJobsTests
+{
+    private static void Press(string keys) => Process.Start("xdotool", "key " + keys)!.WaitForExit();
+
+    [Fact]
+    public void CtrlF1TakesTheScreenPixelWhereverFocusIs()
+    {
+        using var form = new WorkbenchForm();
+        form.Show();
+        form.Location = new Point(0, 0);
+        Reach.Pump(300);
+        var header = form.PointToScreen(new Point(form.ClientSize.Width / 2, 5));
+        Process.Start("xdotool", $"mousemove {header.X} {header.Y}")!.WaitForExit();
+        Press("ctrl+F1");
+        for (var wait = Stopwatch.StartNew(); form.Get<string?>("screenSample") is null && wait.ElapsedMilliseconds < 3000;) Reach.Pump();
+        Assert.Equal($"X {header.X}  Y {header.Y}  #142736", form.Get<string?>("screenSample"));
+        Assert.True(form.Get<Button>("copyScreenSampleButton").Enabled);
+    }
+
+    [Fact]
+    public void CursorShapeCarriesItsHotspotAndHash()
+    {
+        var (bitmap, hotspot, point, hash) = ((Bitmap, Point, Point, string))typeof(WorkbenchForm).Call("CaptureCursorShape")!;
+        using (bitmap)
+        {
+            Assert.True(bitmap.Width > 0 && bitmap.Height > 0);
+            Assert.InRange(hotspot.X, 0, bitmap.Width - 1);
+            Assert.Equal(Cursor.Position, point);
+            Assert.Matches("^[0-9A-F]{64}$", hash);
+        }
+    }
+
+    [Fact]
+    public void CtrlShiftHHidesAndRestoresTheTitleBar()
+    {
+        using var form = new WorkbenchForm();
+        form.Show();
+        form.Call("OnKeyDown", new KeyEventArgs(Keys.Control | Keys.Shift | Keys.H));
+        Assert.Equal(FormBorderStyle.None, form.FormBorderStyle);
+        form.Call("OnKeyDown", new KeyEventArgs(Keys.Control | Keys.Shift | Keys.H));
+        Assert.Equal(FormBorderStyle.Sizable, form.FormBorderStyle);
+        Assert.Equal("已恢复标题栏。", form.Status());
+    }
+}

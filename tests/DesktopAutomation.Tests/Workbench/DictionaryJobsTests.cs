@@ -1,0 +1,89 @@
+using System.Text.Json;
+using DesktopAutomation.Workbench;
+
+namespace DesktopAutomation.Tests.Workbench;
+
+[Collection("Desktop")]
+public class DictionaryJobsTests : IDisposable
+{
+    private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    private static IReadOnlyList<GlyphEntry> Glyphs(WorkbenchForm form) => form.Get<IReadOnlyList<GlyphEntry>>("glyphEntries");
+
+    [Fact]
+    public void SlotsKeepTheirOwnGlyphsPathAndLabel()
+    {
+        using var form = Reach.Example();
+        form.Call("AddGlyphs", false);
+        form.Set("dictionaryPath", Path.Combine(folder, "zero.dict"));
+        form.Call("SelectDictionarySlot", 7, false);
+        Assert.Empty(Glyphs(form));
+        Assert.Equal("", form.Get<TextBox>("glyphInput").Text);
+        form.Get<TextBox>("glyphInput").Text = "B";
+        form.Call("AddGlyphs", false);
+        form.Call("SelectDictionarySlot", 0, false);
+        Assert.Equal("A", Assert.Single(Glyphs(form)).Text);
+        Assert.Equal("槽位 0 · zero.dict * · 1 条", form.Get<Label>("glyphInfo").Text);
+        form.Call("SelectDictionarySlot", 7, false);
+        Assert.Equal("B", Assert.Single(Glyphs(form)).Text);
+        Assert.Throws<ArgumentOutOfRangeException>(() => form.Call("SelectDictionarySlot", 100, false));
+    }
+
+    [Fact]
+    public void SearchFilterAndSortKeepTheSelection()
+    {
+        using var form = Reach.Example();
+        var vision = form.Get<ImageVisionSession>("vision");
+        vision.ReplaceGlyphs([new("C", "C" + Font.A[1..]), new("A", Font.A), new("B", "B$5,3,10$BF2A")]);
+        form.Call("RefreshGlyphs", 0);
+        form.Call("SortDictionary", false);
+        Assert.Equal("ABC", string.Concat(Glyphs(form).Select(glyph => glyph.Text)));
+        Assert.Equal(["C"], form.Get<ListView>("glyphs").SelectedItems.Cast<ListViewItem>().Select(item => item.Text));
+        form.Get<TextBox>("glyphSearch").Text = "bf2a";
+        Assert.Equal(["B"], form.Get<ListView>("glyphs").Items.Cast<ListViewItem>().Select(item => item.Text));
+        Assert.EndsWith("· 1/3 条", form.Get<Label>("glyphInfo").Text);
+    }
+
+    [Fact]
+    public void ParametersSaveAsJsonAndLoadBack()
+    {
+        using var form = Reach.Example();
+        form.Set("wordSpacing", 4);
+        form.Set("preciseRecognition", true);
+        var json = JsonSerializer.Serialize(form.Call("CurrentParameters"));
+        form.Set("wordSpacing", null);
+        form.Set("preciseRecognition", false);
+        form.Get<TextBox>("colorInput").Text = "ff0000";
+        form.Call("ApplyParameters", json);
+        Assert.Equal((4, true, "000000-000000"), (form.Get<int?>("wordSpacing"), form.Get<bool>("preciseRecognition"), form.Get<TextBox>("colorInput").Text));
+        Assert.Throws<InvalidDataException>(() => form.Call("ApplyParameters", json.Replace("\"RowGap\":0", "\"RowGap\":300")));
+        Assert.Throws<InvalidDataException>(() => form.Call("ApplyParameters", "{"));
+        Assert.Equal(0, form.Get<int>("wordRowGap"));
+    }
+
+    [Fact]
+    public void SystemFontGlyphsAreCutFromAnInstalledFont()
+    {
+        var (entries, preview) = SystemFontDialog.Generate("DejaVu Sans", 16, false, "a b a1");
+        using (preview)
+            Assert.Equal(["a", "b", "1"], entries.Select(entry => entry.Text));
+        using var dialog = new SystemFontDialog("AB");
+        Assert.Contains("DejaVu Sans", dialog.Get<ComboBox>("families").Items.Cast<string>());
+        Assert.Throws<ArgumentException>(() => SystemFontDialog.Generate("DejaVu Sans", 16, false, " "));
+    }
+
+    [Fact]
+    public void PlainDamoCopiesImportAndDirectDecryptionRefusesHere()
+    {
+        using var form = Reach.Example();
+        var copy = Path.Combine(folder, "copy.txt");
+        File.WriteAllText(copy, Font.ADamo + "\n");
+        form.Call("ImportDecodedDamoAsset", DamoAssetMigration.ReadPlainCopy(copy), copy, true);
+        Assert.Equal(new GlyphEntry("A", Font.A), Assert.Single(Glyphs(form)));
+        Assert.Contains("* · 1 条", form.Get<Label>("glyphInfo").Text);
+        var error = Assert.Throws<InvalidOperationException>(() => DamoAssetMigration.DecodeCopy(copy, "secret", "code", "extra").GetAwaiter().GetResult());
+        Assert.Equal("当前系统没有可用的 32 位大漠组件宿主。", error.Message);
+    }
+}
