@@ -356,11 +356,13 @@ static void *listen_keys(void *unused) {
     struct pollfd wait = { ConnectionNumber(grabber), POLLIN, 0 };
     for (;;) {
         pthread_mutex_lock(&lock);
-        for (int i = 0; i < HOTKEYS; i++)
-            if (hotkeys[i].used != hotkeys[i].grabbed) {
-                grab(grabber, hotkeys[i].key, hotkeys[i].modifiers, hotkeys[i].used);
-                hotkeys[i].grabbed = hotkeys[i].used;
-            }
+        /* Releases first: a new registration of the same keys must not lose its grab. */
+        for (int on = 0; on < 2; on++)
+            for (int i = 0; i < HOTKEYS; i++)
+                if (hotkeys[i].used == on && hotkeys[i].grabbed != on) {
+                    grab(grabber, hotkeys[i].key, hotkeys[i].modifiers, on);
+                    hotkeys[i].grabbed = on;
+                }
         while (XPending(grabber)) {
             XEvent event;
             XNextEvent(grabber, &event);

@@ -44,7 +44,7 @@ public class WorkbenchTests : IDisposable
             using var form = new WorkbenchForm();
             form.Show();
             var choice = WindowPicker.GetWindowAt(new Point(60, 60))!;
-            Assert.Equal(window, choice.Handle);
+            Assert.Equal<IntPtr>(window, choice.Handle);
             Assert.Equal(eyes.Id, choice.ProcessId);
             using var dialog = new Form();
             var data = new TextBox();
