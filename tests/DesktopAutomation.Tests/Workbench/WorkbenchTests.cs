@@ -28,6 +28,10 @@ public class WorkbenchTests : IDisposable
                 Assert.Equal(new Size(120, 90), form.Get<Bitmap>("image").Size);
             }
             Assert.Contains("ScreenRegion", form.Status());
+            // 刷新 captures again and keeps the selection when the size is unchanged.
+            form.Call("SetSelection", new Rectangle(10, 20, 30, 40));
+            Reach.Await(form.Call("RefreshImage"));
+            Assert.Equal((3, new Rectangle(10, 20, 30, 40)), (form.Get<int>("imageRevision"), form.Get<Rectangle>("selection")));
         }
         finally
         {
@@ -60,6 +64,47 @@ public class WorkbenchTests : IDisposable
         {
             eyes.Kill();
         }
+    }
+
+    [Fact]
+    public void OpenedPicturesLoadAndBinarise()
+    {
+        using var form = new WorkbenchForm();
+        foreach (var format in new[] { System.Drawing.Imaging.ImageFormat.Png, System.Drawing.Imaging.ImageFormat.Jpeg })
+        {
+            var path = Path.Combine(folder, "picture." + format);
+            using (var picture = new Bitmap(30, 20))
+            {
+                using (var graphics = Graphics.FromImage(picture)) { graphics.Clear(Color.White); graphics.FillRectangle(Brushes.Black, 5, 5, 10, 4); }
+                picture.Save(path, format);
+            }
+            form.Call("LoadImageFile", path);
+            form.Call("UpdateMask");
+            Assert.Equal(new Rectangle(0, 0, 30, 20), form.Get<Rectangle>("selection"));
+            // JPEG blurs the edges, so only the lossless picture keeps exactly 40 black pixels.
+            Assert.StartsWith(format == System.Drawing.Imaging.ImageFormat.Png ? "30 × 20     前景 40 像素" : "30 × 20", form.Get<Label>("maskInfo").Text);
+        }
+        File.WriteAllText(Path.Combine(folder, "broken.png"), "no picture");
+        Assert.ThrowsAny<ArgumentException>(() => form.Call("LoadImageFile", Path.Combine(folder, "broken.png")));
+    }
+
+    [Fact]
+    public void ColourConversionFillsTheForegroundColour()
+    {
+        using var form = new WorkbenchForm();
+        var (expression, value, format, apply) = (new TextBox(), new TextBox { Text = "4EB8A4" }, new ComboBox(), new Button());
+        format.Items.AddRange(["RGB", "HSV", "灰度"]);
+        format.SelectedIndex = 1;
+        using var dialog = new Form();
+        var editor = Reach.New("ColorValueEditor", ("expression", expression), ("owner", form), ("dialog", dialog), ("value", value),
+            ("description", new Label()), ("swatch", new Panel()), ("apply", apply), ("format", format));
+        editor.Call("UpdateExpression");
+        Assert.Equal("169.58.72-0.0.0", expression.Text);
+        editor.Call("OnApplyClick", apply, EventArgs.Empty);
+        Assert.Equal("169.58.72-0.0.0", form.Get<TextBox>("colorInput").Text);
+        value.Text = "4EB8";
+        editor.Call("UpdateExpression");
+        Assert.False(apply.Enabled);
     }
 
     [Fact]
