@@ -21,16 +21,25 @@ internal static class Compat
     {
         public string[] Split(char separator, StringSplitOptions options) => value.Split(separator, int.MaxValue, options);
 
+        /// <summary>
+        /// As .NET 8: empty entries are dropped after trimming, and the last of count entries
+        /// holds the rest of the string.
+        /// </summary>
         public string[] Split(char separator, int count, StringSplitOptions options)
         {
-            var removeEmpty = (options & StringSplitOptions.RemoveEmptyEntries) != 0;
             if ((options & Trim) == 0) return value.Split([separator], count, options);
-            var parts = value.Split([separator], removeEmpty ? int.MaxValue : count, StringSplitOptions.None).Select(part => part.Trim());
-            if (!removeEmpty) return parts.ToArray();
-            var kept = parts.Where(part => part.Length > 0).ToList();
-            // With a count, the last entry keeps the rest of the string, as .NET 8 does.
-            if (kept.Count > count && count > 0) kept[count - 1] = string.Join(separator.ToString(), kept.Skip(count - 1));
-            return kept.Take(count).ToArray();
+            ArgumentOutOfRangeException.ThrowIfNegative(count);
+            var removeEmpty = (options & StringSplitOptions.RemoveEmptyEntries) != 0;
+            var parts = new List<string>();
+            for (var start = 0; parts.Count < count;)
+            {
+                var end = parts.Count == count - 1 ? -1 : value.IndexOf(separator, start);
+                var part = (end < 0 ? value[start..] : value[start..end]).Trim();
+                if (!removeEmpty || part.Length > 0) parts.Add(part);
+                if (end < 0) break;
+                start = end + 1;
+            }
+            return parts.ToArray();
         }
 
         public string Replace(string oldValue, string? newValue, StringComparison comparison)
