@@ -25,6 +25,31 @@ public class RecognitionJobsTests
         Assert.Equal(new Point(386, 101), colour.First().Get<Point>("Origin"));
         var multi = (IEnumerable<object>)dialog.Call("Search", Mode(1), SearchDirection.TopLeft, 1.0, "4eb8a4", "13|0|4eb8a4,0|81|4eb8a4,-1|0|ffffff")!;
         Assert.Equal(new Point(386, 101), Assert.Single(multi).Get<Point>("Origin"));
+
+        // 使用取样点: the sampled points become the first colour and its offsets.
+        foreach (var point in new Point[] { new(386, 101), new(399, 101), new(385, 101) }) form.Call("AddSample", point);
+        using var sampled = (Form)Activator.CreateInstance(dialog.GetType(), form, area)!;
+        Assert.Equal(("4EB8A4", "13|0|4EB8A4,-1|0|FFFFFF"), (sampled.Get<string>("colorPattern"), sampled.Get<string>("offsets")));
+    }
+
+    [Fact]
+    public void GlyphEditorDrawsUndoesAndHandsOnThePixels()
+    {
+        var grid = (Control)Activator.CreateInstance(typeof(WorkbenchForm).GetNestedType("GlyphGrid", System.Reflection.BindingFlags.NonPublic)!,
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, [new BinaryPreview(3, 2, [1, 0, 0, 0, 0, 1])], null)!;
+        using var _ = grid;
+        grid.Call("SetScale", 10);
+        // Cells start 7 pixels in: a left drag from cell (0,1) to (2,1) draws the row, a right click erases.
+        grid.Call("OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 12, 22, 0));
+        grid.Call("OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 32, 22, 0));
+        grid.Call("OnMouseDown", new MouseEventArgs(MouseButtons.Right, 1, 12, 12, 0));
+        grid.Call("OnMouseUp", new MouseEventArgs(MouseButtons.Right, 1, 12, 12, 0));
+        Assert.Equal([0, 0, 0, 1, 1, 1], ((BinaryPreview)grid.Call("ToPreview")!).Pixels);
+        grid.Call("Undo");
+        Assert.Equal([1, 0, 0, 1, 1, 1], ((BinaryPreview)grid.Call("ToPreview")!).Pixels);
+        grid.Call("Reset");
+        Assert.Equal([1, 0, 0, 0, 0, 1], ((BinaryPreview)grid.Call("ToPreview")!).Pixels);
+        Assert.True(grid.Get<bool>("CanUndo"));
     }
 
     [Fact]
