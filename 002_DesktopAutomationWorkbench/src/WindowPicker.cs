@@ -15,7 +15,7 @@ internal sealed record WindowChoice(nint Handle, int ProcessId, string Title)
     /// <summary>Gets a compact caption for selection lists.</summary>
     public override string ToString() => Handle == 0
         ? Title
-        : $"{Title}  [0x{Handle:X}]";
+        : $"{Title}  [0x{(long)Handle:X}]";
 }
 
 /// <summary>Contains the bindable identity and geometry of a current window.</summary>

@@ -109,13 +109,13 @@ internal sealed partial class WorkbenchForm : Form
     }
 
     /// <summary>
-    /// HSV, grey and "b@" colours are evaluated by the session's managed mask, which only the
-    /// RecognitionOptions overloads take.
+    /// HSV, grey and "b@" colours are evaluated by the session's managed mask, and a line
+    /// separator after a comma is read there too: only the RecognitionOptions overloads take them.
     /// </summary>
     private static bool UsesAdvancedColor(string color)
     {
         var rule = color.Split(',')[0].Trim();
-        return rule.StartsWith("b@", StringComparison.OrdinalIgnoreCase) || rule.Contains('#') || rule.Contains('.');
+        return color.Contains(',') || rule.StartsWith("b@", StringComparison.OrdinalIgnoreCase) || rule.Contains('#') || rule.Contains('.');
     }
 
     private RecognitionOptions WordOptions => new(preciseRecognition, wordRowGap, wordColumnGap, wordSpacing, wordLineHeight);
@@ -342,6 +342,13 @@ internal sealed partial class WorkbenchForm : Form
         if (loaded.Similarity < similarityInput.Minimum || loaded.Similarity > similarityInput.Maximum
             || new[] { loaded.RowGap, loaded.ColumnGap, loaded.WordGap ?? 0, loaded.LineHeight }.Any(gap => gap is < 0 or > 255))
             throw new InvalidDataException("识别参数超出范围：相似度 0.01–1.00，间距与行高 0–255。");
+        try { ValidateSearchColor(loaded.Color); }
+        catch (ArgumentException error) { throw new InvalidDataException("识别参数的颜色无效：" + error.Message, error); }
+        // Null when no search was run; otherwise it must fit the search dialog's inputs.
+        if (loaded.Search is { } search && (search.Mode is < 0 or > 3 || search.Direction is < 0 or > 8
+            || search.Similarity < similarityInput.Minimum || search.Similarity > similarityInput.Maximum
+            || search.Color is null || search.Offsets is null || search.Text is null || search.Delta is null))
+            throw new InvalidDataException("识别参数的多结果搜索设置无效：类型 0–3，方向 0–8，相似度 0.01–1.00，文字不能为空值。");
         colorInput.Text = loaded.Color;
         similarityInput.Value = loaded.Similarity;
         preciseRecognition = loaded.Precise;

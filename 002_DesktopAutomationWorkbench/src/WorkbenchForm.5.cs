@@ -395,13 +395,13 @@ internal sealed partial class WorkbenchForm : Form
             close.DialogResult = DialogResult.Cancel;
             var run = owner.ActionButton("导入副本", null, true, false);
 
-            // These absolute row heights are not auto-scaled, so they are multiplied by
-            // DeviceDpi/96. At 144 dpi, 34 becomes 51. A height of 0 collapses the credential
-            // rows.
+            // These absolute row heights are not auto-scaled, so they are multiplied by the
+            // screen's dpi/96 (CurrentAutoScaleDimensions in Dpi mode). At 144 dpi, 34 becomes
+            // 51. A height of 0 collapses the credential rows.
             void UpdateMode()
             {
                 passRow.Visible = codeRow.Visible = extraRow.Visible = direct.Checked;
-                var scale = DeviceDpi / 96f;
+                var scale = CurrentAutoScaleDimensions.Width / 96f;
                 layout.RowStyles[4].Height = direct.Checked ? 34 * scale : 0;
                 layout.RowStyles[5].Height = direct.Checked ? 32 * scale : 0;
                 layout.RowStyles[6].Height = direct.Checked ? 32 * scale : 0;

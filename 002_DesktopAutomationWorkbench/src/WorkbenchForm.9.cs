@@ -45,8 +45,9 @@ internal sealed partial class WorkbenchForm : Form
 
                 groups = found;
                 // Outlines must keep the same order as the rows added to hits, because
-                // OnHitSelectionChanged indexes Outlines by list position.
-                preview.Outlines = found.Select<WordGroup, Rectangle>(x => new(x.Area.X, x.Area.Y, x.Area.Width, x.Area.Height)).ToArray();
+                // OnHitSelectionChanged indexes Outlines by list position. The preview shows the
+                // cropped selection, so the outlines are moved by the selection's origin.
+                preview.Outlines = found.Select<WordGroup, Rectangle>(x => new(x.Area.X - sourceArea.X, x.Area.Y - sourceArea.Y, x.Area.Width, x.Area.Height)).ToArray();
                 hits.BeginUpdate();
 
                 try
@@ -400,7 +401,7 @@ internal sealed partial class WorkbenchForm : Form
             Rectangle window = details.WindowBounds;
             data.Text = string.Join(Environment.NewLine,
                 "标题    " + details.Window.Title,
-                $"句柄    0x{details.Window.Handle:X} / {details.Window.Handle}",
+                $"句柄    0x{(long)details.Window.Handle:X} / {details.Window.Handle}",
                 $"进程 ID    {details.Window.ProcessId}",
                 "窗口类    " + details.ClassName,
                 "状态    " + (details.Minimized ? "最小化" : "可见"),
@@ -431,7 +432,7 @@ internal sealed partial class WorkbenchForm : Form
             if (source == 0)
                 return;
             input.Text = hexadecimal.Checked
-                ? $"0x{source:X}"
+                ? $"0x{(long)source:X}"
                 : source.ToString(CultureInfo.InvariantCulture);
             LookUp();
         }

@@ -253,7 +253,7 @@ sealed partial class WorkbenchForm : Form {
         use.Click += lookUp.OnUseClick;
         // The 0x prefix makes the preset parse as hex whatever the checkbox says.
         if (windows.SelectedItem is WindowChoice { Handle: not 0 } current) {
-            input.Text = $"0x{current.Handle:X}";
+            input.Text = $"0x{(long)current.Handle:X}";
         }
         lookUp.LookUp();
         dialog.ShowDialog(this);

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using DesktopAutomation.Workbench;
 
@@ -60,6 +61,11 @@ public class DictionaryJobsTests : IDisposable
         Assert.Equal((4, true, "000000-000000"), (form.Get<int?>("wordSpacing"), form.Get<bool>("preciseRecognition"), form.Get<TextBox>("colorInput").Text));
         Assert.Throws<InvalidDataException>(() => form.Call("ApplyParameters", json.Replace("\"RowGap\":0", "\"RowGap\":300")));
         Assert.Throws<InvalidDataException>(() => form.Call("ApplyParameters", "{"));
+        // A colour the session refuses, or a search section the search dialog can't take, changes nothing.
+        var search = "\"Search\":{\"Mode\":0,\"Direction\":0,\"Similarity\":1,\"Color\":\"000000\",\"Offsets\":\"\",\"Text\":\"\",\"Delta\":\"000000\"}";
+        Assert.Throws<InvalidDataException>(() => form.Call("ApplyParameters", json.Replace("000000-000000", "ZZZ")));
+        Assert.Throws<InvalidDataException>(() => form.Call("ApplyParameters", json.Replace("\"Search\":null", search.Replace("\"Direction\":0", "\"Direction\":9"))));
+        form.Call("ApplyParameters", json.Replace("\"Search\":null", search));
         Assert.Equal(0, form.Get<int>("wordRowGap"));
     }
 
@@ -69,21 +75,41 @@ public class DictionaryJobsTests : IDisposable
         var (entries, preview) = SystemFontDialog.Generate("DejaVu Sans", 16, false, "a b a1");
         using (preview)
             Assert.Equal(["a", "b", "1"], entries.Select(entry => entry.Text));
+        // Grey-edged ink counts: W keeps its strokes whole.
+        var (w, _) = SystemFontDialog.Generate("DejaVu Sans", 16, false, "W");
+        Assert.InRange(int.Parse(w[0].Data.Split('$')[1].Split(',')[2]), 35, 80);
         using var dialog = new SystemFontDialog("AB");
-        Assert.Contains("DejaVu Sans", dialog.Get<ComboBox>("families").Items.Cast<string>());
+        Assert.Single(dialog.Get<ComboBox>("families").Items.Cast<string>(), "DejaVu Sans");
         Assert.Throws<ArgumentException>(() => SystemFontDialog.Generate("DejaVu Sans", 16, false, " "));
     }
 
     [Fact]
-    public void PlainDamoCopiesImportAndDirectDecryptionRefusesHere()
+    public void DamoImportDialogImportsPlainCopiesAndDirectDecryptionRefusesHere()
     {
         using var form = Reach.Example();
+        var picture = Path.Combine(folder, "copy.bmp");
+        File.WriteAllBytes(picture, Bitmaps.FromRows(Font.Draw("AB")));
         var copy = Path.Combine(folder, "copy.txt");
         File.WriteAllText(copy, Font.ADamo + "\n");
-        form.Call("ImportDecodedDamoAsset", DamoAssetMigration.ReadPlainCopy(copy), copy, true);
+        // Built as 参数 ▾ → 导入大漠素材 builds it, filled in, and its run button pressed.
+        string Import(string path, bool dictionary, bool direct)
+        {
+            using var dialog = (Form)Activator.CreateInstance(typeof(WorkbenchForm).GetNestedType("DamoImportDialog", BindingFlags.NonPublic)!,
+                BindingFlags.NonPublic | BindingFlags.Instance, null, [form], null)!;
+            dialog.Show();
+            dialog.Get<TextBox>("source").Text = path;
+            dialog.Get<RadioButton>("dictionary").Checked = dictionary;
+            dialog.Get<CheckBox>("direct").Checked = direct;
+            foreach (var secret in new[] { "password", "registrationCode", "registrationExtra" }) dialog.Get<TextBox>(secret).Text = "secret";
+            ((Button)dialog.AcceptButton).PerformClick();
+            while (dialog.Get<bool>("running")) Reach.Pump();
+            return dialog.DialogResult == DialogResult.OK ? "imported" : dialog.Get<Label>("status").Text;
+        }
+        Assert.Equal("imported", Import(picture, false, false));
+        Assert.Equal(new Size(12, 9), form.Get<Bitmap>("image").Size);
+        Assert.Equal("imported", Import(copy, true, false));
         Assert.Equal(new GlyphEntry("A", Font.A), Assert.Single(Glyphs(form)));
         Assert.Contains("* · 1 条", form.Get<Label>("glyphInfo").Text);
-        var error = Assert.Throws<InvalidOperationException>(() => DamoAssetMigration.DecodeCopy(copy, "secret", "code", "extra").GetAwaiter().GetResult());
-        Assert.Equal("当前系统没有可用的 32 位大漠组件宿主。", error.Message);
+        Assert.Equal("当前系统没有可用的 32 位大漠组件宿主。", Import(picture, false, true));
     }
 }

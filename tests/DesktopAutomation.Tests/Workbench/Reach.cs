@@ -54,6 +54,30 @@ internal static class Reach
         work.GetAwaiter().GetResult();
     }
 
+    /// <summary>Runs open, which shows a modal dialog, hands the dialog to use once it is shown, then closes it.</summary>
+    public static void Modal(Action open, Action<Form> use)
+    {
+        Exception? failure = null;
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Modal) is not { } dialog) return;
+            timer.Stop();
+            try { use(dialog); } catch (Exception error) { failure = error; } finally { dialog.Close(); }
+        };
+        timer.Start();
+        open();
+        if (failure is not null) throw failure;
+    }
+
+    /// <summary>The first control of type T below parent that matches.</summary>
+    public static T? Find<T>(this Control parent, Func<T, bool> match) where T : Control
+    {
+        foreach (Control child in parent.Controls)
+            if ((child is T found && match(found) ? found : child.Find(match)) is { } hit) return hit;
+        return null;
+    }
+
     public static string Status(this WorkbenchForm form) => form.Get<Label>("status").Text;
 
     /// <summary>An X client to capture and pick: xeyes, with its window id.</summary>

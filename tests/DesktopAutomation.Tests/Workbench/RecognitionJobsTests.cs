@@ -58,15 +58,30 @@ public class RecognitionJobsTests
         using var form = Reach.Example();
         form.Call("AddGlyphs", false);
         form.Call("SelectAllImage");
-        var image = form.Get<Bitmap>("image");
+        // A selection from 10,10: the table keeps image coordinates, the outlines sit on the cropped preview.
+        using var crop = form.Get<Bitmap>("image").Clone(new Rectangle(10, 10, 530, 290), PixelFormat.Format24bppRgb);
         var dialog = Activator.CreateInstance(typeof(WorkbenchForm).GetNestedType("WordGroupDialog", System.Reflection.BindingFlags.NonPublic)!,
-            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, [form, (Bitmap)image.Clone(), new Region(0, 0, 540, 300)], null)!;
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, [form, crop, new Region(10, 10, 530, 290)], null)!;
         using var _ = (Form)dialog;
         dialog.Get<NumericUpDown>("ColumnGap").Value = 2;
         Reach.Await(dialog.Call("RunTest"));
         var groups = dialog.Get<IReadOnlyList<WordGroup>>("groups");
         Assert.Equal(["A", "AA"], groups.Select(group => group.Text));
         Assert.Equal(new Region(169, 100, 122, 84), groups[1].Area);
+        Assert.Equal(new Rectangle(159, 90, 122, 84), dialog.Get<ImageCanvas>("preview").Outlines[1]);
+    }
+
+    [Fact]
+    public void OcrJoinsLinesWithTheColoursSeparator()
+    {
+        using var form = new WorkbenchForm();
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".bmp");
+        File.WriteAllBytes(path, Bitmaps.FromRows(Font.Draw("AB\nBA")));
+        try { form.Call("LoadImageFile", path); }
+        finally { File.Delete(path); }
+        form.Get<ImageVisionSession>("vision").ReplaceGlyphs([new("A", Font.A), new("B", "B$5,3,10$BF2A")]);
+        form.Get<TextBox>("colorInput").Text = "000000-000000,|";
+        Assert.Equal("AB|BA", form.Call("RecognizeSelection"));
     }
 
     [Fact]

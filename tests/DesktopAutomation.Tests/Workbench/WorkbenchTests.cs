@@ -22,6 +22,15 @@ public class WorkbenchTests : IDisposable
             var target = windows.Items.OfType<WindowChoice>().Single(choice => choice.Handle == window);
             Assert.Equal(eyes.Id, target.ProcessId);
             Assert.DoesNotContain(windows.Items.OfType<WindowChoice>(), choice => choice.ProcessId == System.Diagnostics.Process.GetCurrentProcess().Id && choice.Handle != 0);
+            // The list shows the handle in hex; 属性 opened on it looks it up at once, and 16进制 keeps it.
+            Assert.EndsWith($"  [0x{window.ToInt64():X}]", target.ToString());
+            windows.SelectedItem = target;
+            Reach.Modal(() => form.Call("OpenWindowProperties"), dialog =>
+            {
+                Assert.Contains($"进程 ID    {eyes.Id}", dialog.Find<TextBox>(box => box.Multiline)!.Text);
+                dialog.Find<CheckBox>(box => box.Text == "16进制")!.Checked = true;
+                Assert.Equal($"0x{window.ToInt64():X}", dialog.Find<TextBox>(box => !box.Multiline)!.Text);
+            });
             foreach (var backend in new[] { CaptureBackend.Auto, CaptureBackend.ScreenRegion })
             {
                 Reach.Await(form.Call("CaptureWindowFrame", target, backend));
