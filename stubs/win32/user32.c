@@ -1,11 +1,13 @@
 /*
  * Stand-in for the Windows user32.dll calls the workbench declares, over X11, so its own code
  * runs under Xvfb on Linux (built as libuser32.so beside the exe). A window handle is an X window
- * id; top-level windows are the root's children. Titles, owning pid (_NET_WM_PID, else the
- * X-Resource extension), geometry, the window at a point, root ancestor, iconic state and class
- * name are read from the X server. The cursor comes from XFixes as a libgdiplus bitmap, which
- * Mono's Icon.FromHandle accepts. A hotkey is an XGrabKey on the root; a press is posted to the
- * registering window as the ClientMessage that Mono's X11 driver turns into a window message.
+ * id; top-level windows are the root's children. Titles (_NET_WM_NAME, else WM_NAME in any
+ * encoding Xlib converts), owning pid (_NET_WM_PID, else the X-Resource extension), geometry, the
+ * window at a point, root ancestor, iconic state and class name are read from the X server. The
+ * cursor comes from XFixes as a libgdiplus bitmap, which Mono's Icon.FromHandle accepts. A hotkey
+ * is an XGrabKey on the root, taken when it is registered and refused when another client holds
+ * the key; a press is posted to the registering window as the ClientMessage that Mono's X11
+ * driver turns into a window message.
  */
 #include <X11/Xatom.h>
 #include <X11/Xlib.h>
@@ -147,8 +149,14 @@ API int GetWindowText(intptr_t handle, uint16_t *title, int limit) {
                                XInternAtom(d, "UTF8_STRING", False), &type, &format, &count, &after, &data) == Success && data && count)
             length = to_utf16(data, title, limit);
         else {
-            char *name = NULL;
-            if (XFetchName(d, (Window)handle, &name) && name) { length = to_utf16((unsigned char *)name, title, limit); XFree(name); }
+            /* WM_NAME may be STRING (Latin-1) or COMPOUND_TEXT: Xlib converts either to UTF-8. */
+            XTextProperty name; char **list = NULL; int lines = 0;
+            if (XGetWMName(d, (Window)handle, &name)) {
+                if (Xutf8TextPropertyToTextList(d, &name, &list, &lines) >= Success && lines > 0 && list)
+                    length = to_utf16((unsigned char *)list[0], title, limit);
+                if (list) XFreeStringList(list);
+                XFree(name.value);
+            }
         }
         if (data) XFree(data);
     }
@@ -325,10 +333,10 @@ API int DestroyIcon(intptr_t icon) {
 /* ---- hotkeys -------------------------------------------------------------------------------- */
 
 #define HOTKEYS 16
-/* grabbed follows used inside the listener thread, which alone talks to its display. */
-static struct { Window window; int id; unsigned modifiers; KeyCode key; int used, grabbed; } hotkeys[HOTKEYS];
+static struct { Window window; int id; unsigned modifiers; KeyCode key; int used; } hotkeys[HOTKEYS];
 static Display *grabber;
 static pthread_t listener;
+static int refused;
 
 static unsigned x_modifiers(uint32_t modifiers) {
     return (modifiers & 1 ? Mod1Mask : 0) | (modifiers & 2 ? ControlMask : 0) | (modifiers & 4 ? ShiftMask : 0) | (modifiers & 8 ? Mod4Mask : 0);
@@ -340,14 +348,26 @@ static KeySym x_key(uint32_t key) {
     return NoSymbol;
 }
 
-/* Grabs with and without Caps Lock and Num Lock, which X counts as modifiers. */
-static void grab(Display *d, KeyCode key, unsigned modifiers, int on) {
+/* Another client's grab of the same key answers BadAccess. */
+static int note_refusal(Display *d, XErrorEvent *e) { (void)d; if (e->error_code == BadAccess) refused = 1; return 0; }
+
+/* Grabs with and without Caps Lock and Num Lock, which X counts as modifiers; returns 0 when
+   another client holds the key, after releasing what was grabbed. Called under the lock. */
+static int grab(Display *d, KeyCode key, unsigned modifiers, int on) {
     unsigned extra[] = { 0, LockMask, Mod2Mask, LockMask | Mod2Mask };
+    int (*previous)(Display *, XErrorEvent *) = XSetErrorHandler(note_refusal);
+    refused = 0;
     for (int i = 0; i < 4; i++) {
         if (on) XGrabKey(d, key, modifiers | extra[i], DefaultRootWindow(d), False, GrabModeAsync, GrabModeAsync);
         else XUngrabKey(d, key, modifiers | extra[i], DefaultRootWindow(d));
     }
-    XFlush(d);
+    XSync(d, False);
+    if (on && refused) {
+        for (int i = 0; i < 4; i++) XUngrabKey(d, key, modifiers | extra[i], DefaultRootWindow(d));
+        XSync(d, False);
+    }
+    XSetErrorHandler(previous);
+    return !(on && refused);
 }
 
 static void *listen_keys(void *unused) {
@@ -356,13 +376,6 @@ static void *listen_keys(void *unused) {
     struct pollfd wait = { ConnectionNumber(grabber), POLLIN, 0 };
     for (;;) {
         pthread_mutex_lock(&lock);
-        /* Releases first: a new registration of the same keys must not lose its grab. */
-        for (int on = 0; on < 2; on++)
-            for (int i = 0; i < HOTKEYS; i++)
-                if (hotkeys[i].used == on && hotkeys[i].grabbed != on) {
-                    grab(grabber, hotkeys[i].key, hotkeys[i].modifiers, on);
-                    hotkeys[i].grabbed = on;
-                }
         while (XPending(grabber)) {
             XEvent event;
             XNextEvent(grabber, &event);
@@ -398,7 +411,8 @@ API int RegisterHotKey(intptr_t window, int id, uint32_t modifiers, uint32_t key
     KeySym symbol = x_key(key);
     KeyCode code = grabber && symbol != NoSymbol ? XKeysymToKeycode(grabber, symbol) : 0;
     for (int i = 0; code && i < HOTKEYS; i++)
-        if (!hotkeys[i].used && !hotkeys[i].grabbed) {
+        if (!hotkeys[i].used) {
+            if (!grab(grabber, code, x_modifiers(modifiers), 1)) break;
             hotkeys[i].window = (Window)window; hotkeys[i].id = id; hotkeys[i].key = code;
             hotkeys[i].modifiers = x_modifiers(modifiers); hotkeys[i].used = 1;
             ok = 1;
@@ -414,6 +428,11 @@ API int UnregisterHotKey(intptr_t window, int id) {
     for (int i = 0; i < HOTKEYS; i++)
         if (hotkeys[i].used && hotkeys[i].window == (Window)window && hotkeys[i].id == id) {
             hotkeys[i].used = 0;
+            /* The keys stay grabbed while another registration of this process uses them. */
+            int shared = 0;
+            for (int j = 0; j < HOTKEYS; j++)
+                shared |= hotkeys[j].used && hotkeys[j].key == hotkeys[i].key && hotkeys[j].modifiers == hotkeys[i].modifiers;
+            if (!shared) grab(grabber, hotkeys[i].key, hotkeys[i].modifiers, 0);
             ok = 1;
         }
     pthread_mutex_unlock(&lock);

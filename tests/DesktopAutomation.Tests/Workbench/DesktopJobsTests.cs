@@ -24,6 +24,25 @@ public class DesktopJobsTests
     }
 
     [Fact]
+    public void CtrlF1HeldByAnotherWorkbenchIsReported()
+    {
+        using var other = Process.Start("mono", Path.Combine(AppContext.BaseDirectory, "DesktopAutomationWorkbench.exe"))!;
+        try
+        {
+            // Its hotkey is taken when its window is made, before the window is listed.
+            for (var wait = Stopwatch.StartNew(); !WindowPicker.GetWindows().Any(choice => choice.ProcessId == other.Id) && wait.ElapsedMilliseconds < 20000;) Thread.Sleep(100);
+            using var form = new WorkbenchForm();
+            form.Show();
+            Assert.Equal("Ctrl+F1 已被其他程序占用，屏幕取色可用「实时取样」。", form.Status());
+        }
+        finally
+        {
+            other.Kill();
+            other.WaitForExit();
+        }
+    }
+
+    [Fact]
     public void CursorShapeCarriesItsHotspotAndHash()
     {
         var (bitmap, hotspot, point, hash) = ((Bitmap, Point, Point, string))typeof(WorkbenchForm).Call("CaptureCursorShape")!;

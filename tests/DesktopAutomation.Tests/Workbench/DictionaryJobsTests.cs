@@ -78,8 +78,17 @@ public class DictionaryJobsTests : IDisposable
         // Grey-edged ink counts: W keeps its strokes whole.
         var (w, _) = SystemFontDialog.Generate("DejaVu Sans", 16, false, "W");
         Assert.InRange(int.Parse(w[0].Data.Split('$')[1].Split(',')[2]), 35, 80);
-        using var dialog = new SystemFontDialog("AB");
-        Assert.Single(dialog.Get<ComboBox>("families").Items.Cast<string>(), "DejaVu Sans");
+        // 生成预览 reads the chosen font's own character map.
+        using var dialog = new SystemFontDialog("汉");
+        dialog.Show();
+        var families = dialog.Get<ComboBox>("families");
+        Assert.Single(families.Items.Cast<string>(), "DejaVu Sans");
+        families.SelectedItem = "DejaVu Sans";
+        dialog.Get<Button>("generate").PerformClick();
+        Assert.StartsWith("所选字体缺少字符「汉」", dialog.Get<Label>("status").Text);
+        families.SelectedItem = "WenQuanYi Micro Hei";
+        dialog.Get<Button>("generate").PerformClick();
+        Assert.Equal("汉", Assert.Single(dialog.Entries).Text);
         Assert.Throws<ArgumentException>(() => SystemFontDialog.Generate("DejaVu Sans", 16, false, " "));
     }
 

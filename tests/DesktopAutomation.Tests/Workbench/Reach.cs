@@ -81,10 +81,13 @@ internal static class Reach
     public static string Status(this WorkbenchForm form) => form.Get<Label>("status").Text;
 
     /// <summary>An X client to capture and pick: xeyes, with its window id.</summary>
-    public static (Process Process, IntPtr Window) Eyes()
+    public static (Process Process, IntPtr Window) Eyes(string arguments = "")
     {
         var name = "eyes" + Guid.NewGuid().ToString("N");
-        var eyes = Process.Start("xeyes", "-geometry 120x90+20+20 -name " + name)!;
+        // In a UTF-8 locale xeyes sets a non-Latin-1 title as COMPOUND_TEXT.
+        var start = new ProcessStartInfo("xeyes", "-geometry 120x90+20+20 -name " + name + " " + arguments) { UseShellExecute = false };
+        start.EnvironmentVariables["LANG"] = "C.UTF-8";
+        var eyes = Process.Start(start)!;
         using var search = Process.Start(new ProcessStartInfo("xdotool", "search --sync --classname " + name) { RedirectStandardOutput = true, UseShellExecute = false })!;
         var window = search.StandardOutput.ReadToEnd().Split('\n')[0];
         search.WaitForExit();

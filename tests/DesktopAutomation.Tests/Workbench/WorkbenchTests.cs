@@ -12,7 +12,7 @@ public class WorkbenchTests : IDisposable
     [Fact]
     public void StartsListsOtherClientsAndCapturesThem()
     {
-        var (eyes, window) = Reach.Eyes();
+        var (eyes, window) = Reach.Eyes("-title \"第二个目标 eyes2\"");
         try
         {
             using var form = new WorkbenchForm();
@@ -22,8 +22,8 @@ public class WorkbenchTests : IDisposable
             var target = windows.Items.OfType<WindowChoice>().Single(choice => choice.Handle == window);
             Assert.Equal(eyes.Id, target.ProcessId);
             Assert.DoesNotContain(windows.Items.OfType<WindowChoice>(), choice => choice.ProcessId == System.Diagnostics.Process.GetCurrentProcess().Id && choice.Handle != 0);
-            // The list shows the handle in hex; 属性 opened on it looks it up at once, and 16进制 keeps it.
-            Assert.EndsWith($"  [0x{window.ToInt64():X}]", target.ToString());
+            // The list shows the title and the handle in hex; 属性 opened on it looks it up at once, and 16进制 keeps it.
+            Assert.Equal($"第二个目标 eyes2  [0x{window.ToInt64():X}]", target.ToString());
             windows.SelectedItem = target;
             Reach.Modal(() => form.Call("OpenWindowProperties"), dialog =>
             {
