@@ -256,16 +256,16 @@ internal sealed partial class WorkbenchForm : Form
         // 16,777,216 pixels.
         if ((long)input.Width * input.Height > 16_777_216L)
             throw new ArgumentException("图片像素超过 1677 万，请先裁剪后再载入。");
-        // The input is redrawn onto an opaque 24-bit bitmap over white, so transparent pixels
-        // become white. The working copy does not depend on the input or its stream, which are
-        // disposed later.
+        // The input is redrawn pixel for pixel onto an opaque 24-bit bitmap over white, so
+        // transparent pixels become white and a stored resolution does not scale it. The working
+        // copy does not depend on the input or its stream, which are disposed later.
         Bitmap working = new(input.Width, input.Height, PixelFormat.Format24bppRgb);
         try
         {
             using (var graphics = Graphics.FromImage(working))
             {
                 graphics.Clear(Color.White);
-                graphics.DrawImageUnscaled(input, 0, 0);
+                graphics.DrawImage(input, new Rectangle(0, 0, input.Width, input.Height));
             }
             using MemoryStream pngStream = new();
             // The pixels are encoded as BMP before being handed to vision.
