@@ -607,8 +607,8 @@ public sealed class ImageVisionSession : IDisposable
     /// <summary>
     /// Format-1 layout, read in managed code so glyph order is kept. The header has a format byte,
     /// an Int16 count at offset 2, and an Int32 at offset 4 that must equal count ^ 1. Each record
-    /// holds rows, columns, a UInt16 point count, a 16-byte UTF-16 label, and then ceil(rows *
-    /// columns / 8) bytes of bits.
+    /// holds width, height, a UInt16 point count, a 16-byte UTF-16 label, and then ceil(width *
+    /// height / 8) bytes of bits.
     /// </summary>
     private static GlyphEntry[] ReadOrderedDictionary(ReadOnlySpan<byte> data)
     {
@@ -624,10 +624,10 @@ public sealed class ImageVisionSession : IDisposable
         for (var index = 0; index < count; index++)
         {
             if (data.Length - offset < 20) throw new AutomationException("dictionary_invalid", "OP 二进制字库不完整。");
-            var rows = data[offset];
-            var columns = data[offset + 1];
+            var width = data[offset];
+            var height = data[offset + 1];
             var points = BinaryPrimitives.ReadUInt16LittleEndian(data[(offset + 2)..]);
-            var pointCount = rows * columns;
+            var pointCount = width * height;
             if (points <= 0 || points > pointCount) throw new AutomationException("dictionary_invalid", "OP 二进制字库包含无效点阵尺寸或点数。");
             var label = Encoding.Unicode.GetString(data.Slice(offset + 4, 16));
             var length = label.IndexOf('\0');
@@ -637,12 +637,12 @@ public sealed class ImageVisionSession : IDisposable
             label = label[..length];
             ValidateGlyphText(label);
             offset += 20;
-            // Example: 12 rows by 10 columns is 120 points, stored in 15 bytes.
+            // Example: 10 columns of 12 points is 120 points, stored in 15 bytes.
             var byteCount = (pointCount + 7) / 8;
             if (data.Length - offset < byteCount) throw new AutomationException("dictionary_invalid", "OP 二进制字库不完整。");
-            // Rebuilt in the text form "label$columns,rows,points$HEX", which ParseGlyph and
+            // Rebuilt in the text form "label$height,width,points$HEX", which ParseGlyph and
             // GlyphShape expect.
-            var text = FormattableString.Invariant($"{label}${columns},{rows},{points}${Convert.ToHexString(data.Slice(offset, byteCount))}");
+            var text = FormattableString.Invariant($"{label}${height},{width},{points}${Convert.ToHexString(data.Slice(offset, byteCount))}");
             glyphs[index] = new GlyphEntry(label, text);
             offset += byteCount;
         }
@@ -1003,16 +1003,16 @@ public sealed class ImageVisionSession : IDisposable
 
         if (!recognitionDictionaryReady)
         {
-            // Order of the copy: first size field descending, then second size field descending,
-            // then point count ascending.
-            var subset = ReadGlyphs(handle, dictionarySlot)
+            // Order of the copy: height descending, then width descending, then point count
+            // ascending.
+            var ordered = ReadGlyphs(handle, dictionarySlot)
                 .Select(glyph => (glyph, size: ReadGlyphSize(glyph.Data)))
-                .OrderByDescending(item => item.size.Width)
-                .ThenByDescending(item => item.size.Height)
-                .ThenBy(item => item.size.Area);
+                .OrderByDescending(item => item.size.Height)
+                .ThenByDescending(item => item.size.Width)
+                .ThenBy(item => item.size.Points);
             if (Native.OpClearDict(handle, RecognitionDictionarySlot) != 1) throw RecognitionDictionaryError();
-            foreach (var chosen in subset)
-                if (Native.OpAddDict(handle, RecognitionDictionarySlot, chosen.glyph.Data) != 1) throw RecognitionDictionaryError();
+            foreach (var item in ordered)
+                if (Native.OpAddDict(handle, RecognitionDictionarySlot, item.glyph.Data) != 1) throw RecognitionDictionaryError();
             // Set only after every glyph was added. A failed build leaves the flag false, so the
             // next call rebuilds from scratch.
             recognitionDictionaryReady = true;
@@ -1022,7 +1022,7 @@ public sealed class ImageVisionSession : IDisposable
         finally { OpNative.OpUseDict(handle, dictionarySlot); }
     }
 
-    private static (int Width, int Height, int Area) ReadGlyphSize(string data)
+    private static (int Height, int Width, int Points) ReadGlyphSize(string data)
     {
         var start = data.IndexOf('$') + 1;
         var end = data.IndexOf('$', start);
@@ -1106,27 +1106,26 @@ public sealed class ImageVisionSession : IDisposable
         if (!Rgb.IsMatch(deltaColor)) throw new ArgumentException("图片色差须为六位十六进制 RGB。", nameof(deltaColor));
         CheckSimilarity(similarity);
         CheckSearchDirection(direction);
-        List<SearchTemplate> templates;
         if (templatePaths.Count is < 1 or > MaximumSearchTemplates) throw new ArgumentException($"请选择 1 至 {MaximumSearchTemplates} 张模板。", nameof(templatePaths));
         var paths = templatePaths.ToArray();
         lock (gate)
         {
             CheckRegion(area);
             var names = new List<string>(paths.Length);
-            templates = new List<SearchTemplate>(paths.Length);
-            long total = 0;
+            var templates = new List<SearchTemplate>(paths.Length);
+            long totalBytes = 0;
             long loadedPixels = 0;
-            long search = 0;
+            long candidatePositions = 0;
             try
             {
                 for (var index = 0; index < paths.Length; index++)
                 {
                     using var file = File.OpenRead(paths[index]);
                     var length = file.Length;
-                    total += length;
+                    totalBytes += length;
                     // Each file must be 1 to 16,777,216 bytes, which also keeps the int cast below
                     // in range, and the running total must not exceed 64 MiB.
-                    if (length <= 0 || length > MaxWordPixelChecks || total > MaximumTemplateLoadBytes) throw new AutomationException("template_size", "单张模板文件须为 1 字节至 16 MiB，总大小不能超过 64 MiB。");
+                    if (length <= 0 || length > MaximumTemplateFileBytes || totalBytes > MaximumTemplateLoadBytes) throw new AutomationException("template_size", "单张模板文件须为 1 字节至 16 MiB，总大小不能超过 64 MiB。");
                     var bytes = new byte[(int)length];
                     file.ReadExactly(bytes);
                     var name = Guid.NewGuid().ToString("N");
@@ -1141,8 +1140,8 @@ public sealed class ImageVisionSession : IDisposable
                     if (width > area.Width || height > area.Height) continue;
                     // Candidate positions per template are (area width - w + 1) × (area height - h
                     // + 1). Example: a 100 × 50 area and a 10 × 10 template give 91 × 41 = 3,731.
-                    search += (long)(area.Width - width + 1) * (area.Height - height + 1);
-                    if (search > MaxWordPixelChecks) throw new AutomationException("search_area_limit", "模板搜索的候选位置超过 16,777,216，请缩小选区或减少模板。");
+                    candidatePositions += (long)(area.Width - width + 1) * (area.Height - height + 1);
+                    if (candidatePositions > MaximumSearchImagePositions) throw new AutomationException("search_area_limit", "模板搜索的候选位置超过 16,777,216，请缩小选区或减少模板。");
                     templates.Add(new SearchTemplate(name, index, width, height));
                 }
                 if (templates.Count == 0) return Array.Empty<ImageMatch>();
@@ -1152,7 +1151,7 @@ public sealed class ImageVisionSession : IDisposable
                 var exactHits = ReadSearchResults(result, area, indexed: true, indexCount: templates.Count);
                 // A list below the cap, or one from no more than 1800 candidate positions in
                 // total, is complete. Otherwise every template is searched again with subdivision.
-                if (exactHits.Count < MaximumSearchResults || search <= MaximumSearchResults)
+                if (exactHits.Count < MaximumSearchResults || candidatePositions <= MaximumSearchResults)
                     return exactHits.OrderBy(hit => hit.Index).Select(hit => ToImageMatch(hit, templates[hit.Index], area)).ToArray();
                 return VerifySaturatedImageSearch(area, templates, similarity, deltaColor, direction);
             }
@@ -1267,8 +1266,7 @@ public sealed class ImageVisionSession : IDisposable
             var matchIndex = 0;
             if (fields.Length != fieldOffset + 2 || (indexed && (!TryReadSearchNumber(fields[0], out matchIndex) || matchIndex >= indexCount)) || !TryReadSearchNumber(fields[fieldOffset], out var x) || !TryReadSearchNumber(fields[fieldOffset + 1], out var y))
                 throw InvalidSearchResult();
-            var converted = ToMatch(matchIndex, x, y, area) ?? throw InvalidSearchResult();
-            matches.Add(converted);
+            matches.Add(ToMatch(matchIndex, x, y, area) ?? throw InvalidSearchResult());
         }
         return matches;
     }
@@ -1340,17 +1338,17 @@ public sealed class ImageVisionSession : IDisposable
             // here.
             var dictionary = similarity > ExactSimilarityThreshold ? RecognitionDictionarySlot : dictionarySlot;
             var matches = ReadRecognizedGlyphs(ocr, preview, area, dictionary);
-            var droppedPixels = new byte[preview.Pixels.Length];
+            var recognizedPixels = new byte[preview.Pixels.Length];
             foreach (var match in matches)
             {
                 var region = match.Area;
                 var left = region.X - area.X;
                 var top = region.Y - area.Y;
                 for (var y = top; y < top + region.Height; y++)
-                    droppedPixels.AsSpan(y * area.Width + left, region.Width).Fill(1);
+                    recognizedPixels.AsSpan(y * area.Width + left, region.Width).Fill(1);
             }
 
-            return Segment(new BinaryPreview(area.Width, area.Height, droppedPixels), area, rowGap, columnGap).Select(bounds => new WordGroup(bounds,
+            return Segment(new BinaryPreview(area.Width, area.Height, recognizedPixels), area, rowGap, columnGap).Select(bounds => new WordGroup(bounds,
                 ReadGroupText(matches.Where(match => Contains(bounds, match.Area))))).ToArray();
         }
     }
@@ -1376,15 +1374,15 @@ public sealed class ImageVisionSession : IDisposable
             {
                 Area = result.Area with { X = result.Area.X + area.X, Y = result.Area.Y + area.Y },
             }).ToArray();
-            var droppedPixels = new byte[mask.Pixels.Length];
+            var recognizedPixels = new byte[mask.Pixels.Length];
             foreach (var match in recognized)
             {
                 var region = match.Area;
                 var top = region.Y - area.Y;
                 for (var y = top; y < top + region.Height; y++)
-                    droppedPixels.AsSpan(y * area.Width + region.X - area.X, region.Width).Fill(1);
+                    recognizedPixels.AsSpan(y * area.Width + region.X - area.X, region.Width).Fill(1);
             }
-            return Segment(new BinaryPreview(area.Width, area.Height, droppedPixels), area, options.RowGap, columnGap, options.LineHeight)
+            return Segment(new BinaryPreview(area.Width, area.Height, recognizedPixels), area, options.RowGap, columnGap, options.LineHeight)
                 .Select(bounds => new WordGroup(bounds, ReadGroupText(recognized.Where(match => Contains(bounds, match.Area))))).ToArray();
         }
     }
@@ -1406,9 +1404,9 @@ public sealed class ImageVisionSession : IDisposable
                 if (ocr.Length == 0) continue;
                 // Checked before and after each band so one band cannot push the list far past the
                 // cap.
-                if (recognized.Count >= MaximumSearchResults) throw WordLimit();
+                if (recognized.Count >= MaxWordResults) throw WordLimit();
                 recognized.AddRange(ReadRecognizedGlyphs(ocr, mask, area, entries, patterns, ref remainingPixelChecks));
-                if (recognized.Count > MaximumSearchResults) throw WordLimit();
+                if (recognized.Count > MaxWordResults) throw WordLimit();
             }
             return recognized;
         });
@@ -1489,7 +1487,7 @@ public sealed class ImageVisionSession : IDisposable
                 var bottom = band.End;
                 while (!mask.Pixels.AsSpan(top * mask.Width + block.Start, block.End - block.Start).Contains((byte)1)) top++;
                 while (!mask.Pixels.AsSpan((bottom - 1) * mask.Width + block.Start, block.End - block.Start).Contains((byte)1)) bottom--;
-                if (regions.Count >= MaximumSearchResults) throw WordLimit();
+                if (regions.Count >= MaxWordResults) throw WordLimit();
                 regions.Add(new Region(area.X + block.Start, area.Y + top, block.End - block.Start, bottom - top));
             }
         }
@@ -1556,9 +1554,8 @@ public sealed class ImageVisionSession : IDisposable
 
     /// <summary>
     /// Parses OP's recognition string as "x,y,label" entries joined by '|'. Coordinates are
-    /// absolute image positions, and the number held in right is used as the top row. For each
-    /// entry, every dictionary glyph with that label is tried at that spot and the one with the
-    /// fewest mismatched pixels wins.
+    /// absolute image positions. For each entry, every dictionary glyph with that label is tried at
+    /// that spot and the one with the fewest mismatched pixels wins.
     /// </summary>
     private static List<WordGroup> ReadRecognizedGlyphs(string result, BinaryPreview mask, Region area,
         ILookup<string, GlyphEntry> entries, Dictionary<string, GlyphPattern[]> patterns, ref long remainingPixelChecks)
@@ -1566,13 +1563,13 @@ public sealed class ImageVisionSession : IDisposable
         var recognized = new List<WordGroup>();
         for (var position = 0; position < result.Length;)
         {
-            if (recognized.Count >= MaximumSearchResults) throw WordLimit();
+            if (recognized.Count >= MaxWordResults) throw WordLimit();
 
             var comma = result.IndexOf(',', position);
             var secondComma = comma < 0 ? -1 : result.IndexOf(',', comma + 1);
             if (secondComma < 0 ||
                 !int.TryParse(result.AsSpan(position, comma - position), NumberStyles.None, CultureInfo.InvariantCulture, out var left) ||
-                !int.TryParse(result.AsSpan(comma + 1, secondComma - comma - 1), NumberStyles.None, CultureInfo.InvariantCulture, out var right))
+                !int.TryParse(result.AsSpan(comma + 1, secondComma - comma - 1), NumberStyles.None, CultureInfo.InvariantCulture, out var top))
                 throw WordResultError();
             position = secondComma + 1;
             var glyphText = ReadNativeLabel(result, ref position, entries);
@@ -1588,7 +1585,7 @@ public sealed class ImageVisionSession : IDisposable
                 patterns.Add(glyphText, same);
             }
             var sourceX = left - area.X;
-            var sourceY = right - area.Y;
+            var sourceY = top - area.Y;
             GlyphPattern? matched = null;
             var bestErrors = int.MaxValue;
             foreach (var pattern in same)
@@ -1611,7 +1608,7 @@ public sealed class ImageVisionSession : IDisposable
             var ink = source.Ink;
             // The reported box is the ink inside the matched pattern, not the full glyph cell.
             // Segmentation of recognized glyphs therefore follows visible pixels.
-            var glyphArea = new Region(left + ink.X, right + ink.Y, ink.Width, ink.Height);
+            var glyphArea = new Region(left + ink.X, top + ink.Y, ink.Width, ink.Height);
             recognized.Add(new WordGroup(glyphArea, glyphText));
         }
         return recognized;
@@ -1674,36 +1671,33 @@ public sealed class ImageVisionSession : IDisposable
     {
         public static GlyphPattern Read(string data, ref long remainingPixelChecks)
         {
-            // The local width takes the first size field, the points per column. The local height
-            // takes the second, the column count. The whole bit count is charged to the shared
-            // pixel-check budget before any decoding.
-            var (width, height, _) = ReadGlyphSize(data);
+            // The whole bit count is charged to the shared pixel-check budget before any decoding.
+            var (height, width, _) = ReadGlyphSize(data);
             remainingPixelChecks -= (long)height * width;
             if (remainingPixelChecks < 0) throw WordLimit();
 
             // OP 词典数据为：左列连续存放，高在前，宽在后。
             var start = data.LastIndexOf('$') + 1;
             var bits = Convert.FromHexString(data[start..]);
-            var left = height;
-            var top = width;
+            var left = width;
+            var top = height;
             var right = 0;
             var bottom = 0;
-            // The outer loop named row walks the glyph's columns and the inner one named column
-            // walks points down a column. So left/right bound the x extent and top/bottom the y
-            // extent. Example: with a first size field of 12, bit 27 is column 2, row 3.
-            for (var row = 0; row < height; row++)
-                for (var column = 0; column < width; column++)
-                    if (Pixel(bits, row * width + column) == 0) continue;
+            // The outer loop walks the glyph's columns and the inner one walks points down a
+            // column. Example: with a height of 12, bit 27 is column 2, row 3.
+            for (var column = 0; column < width; column++)
+                for (var row = 0; row < height; row++)
+                    if (Pixel(bits, column * height + row) == 0) continue;
                     else
                     {
-                        left = Math.Min(left, row);
-                        top = Math.Min(top, column);
-                        right = Math.Max(right, row + 1);
-                        bottom = Math.Max(bottom, column + 1);
+                        left = Math.Min(left, column);
+                        top = Math.Min(top, row);
+                        right = Math.Max(right, column + 1);
+                        bottom = Math.Max(bottom, row + 1);
                     }
             // A glyph with no set bit has no ink box, so it cannot place a result and is rejected.
             if (right <= left || bottom <= top) throw WordResultError();
-            return new GlyphPattern(height, width, bits, new Region(left, top, right - left, bottom - top));
+            return new GlyphPattern(width, height, bits, new Region(left, top, right - left, bottom - top));
         }
 
         /// <summary>
@@ -1714,9 +1708,9 @@ public sealed class ImageVisionSession : IDisposable
         public int CountErrors(BinaryPreview source, int x, int y, int cutoff)
         {
             var errors = 0;
-            for (var width = 0; width < Width; width++)
-                for (var height = 0; height < Height; height++)
-                    if (Pixel(Bits, width * Height + height) != source.Pixels[(y + height) * source.Width + x + width] &&
+            for (var column = 0; column < Width; column++)
+                for (var row = 0; row < Height; row++)
+                    if (Pixel(Bits, column * Height + row) != source.Pixels[(y + row) * source.Width + x + column] &&
                         ++errors >= cutoff)
                         return errors;
             return errors;
