@@ -23,11 +23,11 @@ internal sealed partial class WorkbenchForm : Form
             running = true;
             advanced.Enabled = options.Enabled = run.Enabled = false;
             summary.Text = "正在分析选区…";
-            int row = (int)RowGap.Value;
-            int col = (int)ColumnGap.Value;
+            int rowGap = (int)RowGap.Value;
+            int columnGap = (int)ColumnGap.Value;
             bool useDictionary = withDictionary.Checked;
             double similarity = (double)WordSimilarity.Value;
-            var settings = new RecognitionOptions(Precise.Checked, row, col, Spacing, (int)LineHeight.Value);
+            var settings = new RecognitionOptions(Precise.Checked, rowGap, columnGap, Spacing, (int)LineHeight.Value);
             // The settings overload is used whenever any advanced option is in effect. Configured
             // stays set once an advanced option has been touched.
             bool custom = Configured || settings.WordGap.HasValue || settings.LineHeight > 0 || UsesAdvancedColor(color);
@@ -36,7 +36,7 @@ internal sealed partial class WorkbenchForm : Form
             {
                 IReadOnlyList<WordGroup> found = await Task.Run(() => custom
                     ? session.GetWordGroups(sourceArea, color, similarity, useDictionary, settings)
-                    : session.GetWordGroups(sourceArea, color, similarity, useDictionary, row, col));
+                    : session.GetWordGroups(sourceArea, color, similarity, useDictionary, rowGap, columnGap));
 
                 // The await resumes on the UI thread, but the form may have been disposed
                 // meanwhile, for example by a non-user close.
@@ -54,14 +54,13 @@ internal sealed partial class WorkbenchForm : Form
                 {
                     foreach (WordGroup item in groups)
                     {
-                        Rectangle area = new(item.Area.X, item.Area.Y, item.Area.Width, item.Area.Height);
                         // An empty recognized text is shown as a dash so the row is not blank.
                         hits.Items.Add(new ListViewItem([
                             item.Text.Length == 0 ? "—" : SingleLine(item.Text),
-                            area.X.ToString(),
-                            area.Y.ToString(),
-                            area.Width.ToString(),
-                            area.Height.ToString()
+                            item.Area.X.ToString(),
+                            item.Area.Y.ToString(),
+                            item.Area.Width.ToString(),
+                            item.Area.Height.ToString()
                         ]));
                     }
                 }
@@ -329,7 +328,7 @@ internal sealed partial class WorkbenchForm : Form
             string text = value.Text.Trim().TrimStart('#');
             // Exactly six hex digits are required, with an optional leading '#'. For example,
             // 4EB8A4 gives R 78, G 184, B 164.
-            if (text.Length != 6 || !int.TryParse(text, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out int value32))
+            if (text.Length != 6 || !int.TryParse(text, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out int rgb))
             {
                 description.Text = "输入六位十六进制 RGB，例如 4EB8A4。";
                 expression.Clear();
@@ -338,7 +337,7 @@ internal sealed partial class WorkbenchForm : Form
                 return;
             }
 
-            Color picked = Color.FromArgb((value32 >> 16) & 255, (value32 >> 8) & 255, value32 & 255);
+            Color picked = Color.FromArgb((rgb >> 16) & 255, (rgb >> 8) & 255, rgb & 255);
             swatch.BackColor = picked;
             // A read-only value shows the stored initial values instead of recomputing them from
             // the RGB.

@@ -226,7 +226,7 @@ internal sealed partial class WorkbenchForm : Form
             }
             // The product is computed in long so large sizes cannot overflow int. The cap is
             // 4096×4096 pixels, so 5000×4000 = 20,000,000 is rejected.
-            if (area.Width * (long)area.Height > 16_777_216)
+            if (area.Width * (long)area.Height > MaxImagePixels)
             {
                 throw new InvalidOperationException("抓图超过 1677 万像素，请缩小浮动框。");
             }

@@ -22,8 +22,8 @@ internal sealed partial class WorkbenchForm : Form
             return;
         }
 
-        Point login = DisplayPoint(new Point(found.X, found.Y));
-        output.Text = $"{action}命中\r\nX = {login.X}    Y = {login.Y}    {CoordinateLabel}坐标\r\n索引 = {found.Index}";
+        Point displayed = DisplayPoint(new Point(found.X, found.Y));
+        output.Text = $"{action}命中\r\nX = {displayed.X}    Y = {displayed.Y}    {CoordinateLabel}坐标\r\n索引 = {found.Index}";
         SetStatus(action + "测试完成。");
     }
 
@@ -185,11 +185,11 @@ internal sealed partial class WorkbenchForm : Form
             {
                 // The preview takes ownership of the new bitmap. The previous one is disposed
                 // here, and the last one when the dialog closes.
-                var (bitmap, cursorPoint, point, hash) = CaptureCursorShape();
+                var (bitmap, hotspot, desktopPoint, hash) = CaptureCursorShape();
                 preview.Bitmap?.Dispose();
                 preview.Bitmap = bitmap;
                 value.Text = hash;
-                summary.Text = $"{bitmap.Width}×{bitmap.Height}，桌面坐标 {point.X},{point.Y}，热点偏移 {cursorPoint.X},{cursorPoint.Y}";
+                summary.Text = $"{bitmap.Width}×{bitmap.Height}，桌面坐标 {desktopPoint.X},{desktopPoint.Y}，热点偏移 {hotspot.X},{hotspot.Y}";
                 copy.Enabled = true;
             }
             catch (Exception ex)
@@ -257,9 +257,7 @@ internal sealed partial class WorkbenchForm : Form
                     // Length bytes are hashed, and the checked cast throws rather than wrapping if
                     // the stream ever exceeds int range.
                     hash.AppendData(encoded.GetBuffer(), 0, checked((int)encoded.Length));
-                    Point cursorPoint = new(metadata.XHotspot, metadata.YHotspot);
-                    Point desktopPoint = new(info.X, info.Y);
-                    return (copy, cursorPoint, desktopPoint, Convert.ToHexString(hash.GetHashAndReset()));
+                    return (copy, new Point(metadata.XHotspot, metadata.YHotspot), new Point(info.X, info.Y), Convert.ToHexString(hash.GetHashAndReset()));
                 }
                 catch
                 {
@@ -405,8 +403,8 @@ internal sealed partial class WorkbenchForm : Form
         }
         dirty = true;
         glyphEntries = vision.GetGlyphs();
-        int[] selectedIndex = [.. Enumerable.Range(0, glyphEntries.Count).Where(index => selected.Contains(glyphEntries[index]))];
-        DisplayGlyphs(selectedIndex);
+        int[] selectedIndices = [.. Enumerable.Range(0, glyphEntries.Count).Where(index => selected.Contains(glyphEntries[index]))];
+        DisplayGlyphs(selectedIndices);
         SetStatus(descending ? "已按文字降序排列整个字库。保存后可保留顺序。" : "已按文字升序排列整个字库。保存后可保留顺序。");
     }
 

@@ -195,8 +195,7 @@ internal sealed partial class WorkbenchForm : Form
                 return (pixels, actualBackend, before == after ? after : null);
             });
             // After 8 seconds a TimeoutException is thrown, but the task itself keeps running.
-            var captured = await nativeCapture.WaitAsync(TimeSpan.FromSeconds(8));
-            var (pixels, actualBackend, screenBounds) = captured;
+            var (pixels, actualBackend, screenBounds) = await nativeCapture.WaitAsync(TimeSpan.FromSeconds(8));
             // The form may have closed while awaiting.
             if (IsDisposed)
                 return;
@@ -254,7 +253,7 @@ internal sealed partial class WorkbenchForm : Form
     {
         // The long cast keeps Width × Height from overflowing int. The limit is 4096 × 4096 =
         // 16,777,216 pixels.
-        if ((long)input.Width * input.Height > 16_777_216L)
+        if ((long)input.Width * input.Height > MaxImagePixels)
             throw new ArgumentException("图片像素超过 1677 万，请先裁剪后再载入。");
         // The input is redrawn pixel for pixel onto an opaque 24-bit bitmap over white, so
         // transparent pixels become white and a stored resolution does not scale it. The working
@@ -267,10 +266,10 @@ internal sealed partial class WorkbenchForm : Form
                 graphics.Clear(Color.White);
                 graphics.DrawImage(input, new Rectangle(0, 0, input.Width, input.Height));
             }
-            using MemoryStream pngStream = new();
+            using MemoryStream bmpStream = new();
             // The pixels are encoded as BMP before being handed to vision.
-            working.Save(pngStream, ImageFormat.Bmp);
-            vision.SetImage(pngStream.ToArray(), working.Width, working.Height);
+            working.Save(bmpStream, ImageFormat.Bmp);
+            vision.SetImage(bmpStream.ToArray(), working.Width, working.Height);
         }
         catch { working.Dispose(); throw; }
         // The canvas gets the new bitmap before the old one is disposed, so it never holds a
@@ -363,8 +362,7 @@ internal sealed partial class WorkbenchForm : Form
         try
         {
             var preview = vision.GetRecognitionPreview(SelectedArea(), colorInput.Text.Trim(), Similarity);
-            var bitmap = MaskBitmap(preview);
-            ReplaceBitmap(maskCanvas, bitmap);
+            ReplaceBitmap(maskCanvas, MaskBitmap(preview));
             var foreground = preview.Pixels.Count(value => value != 0);
             maskInfo.Text = $"{preview.Width} × {preview.Height}     前景 {foreground:N0} 像素";
         }

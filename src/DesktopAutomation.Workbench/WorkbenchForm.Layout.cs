@@ -6,7 +6,7 @@ internal sealed partial class WorkbenchForm : Form
 {
     private void BuildLayout()
     {
-        Text = "熊猫插件";
+        Text = Program.ProductName;
         Font = new Font("Microsoft YaHei UI", 9F);
         BackColor = Paper;
         ForeColor = Ink;
@@ -27,19 +27,19 @@ internal sealed partial class WorkbenchForm : Form
         var header = Columns(-1, 500);
         header.BackColor = Header;
         header.Padding = new Padding(20, 10, 14, 9);
-        var title = Caption("熊猫插件");
+        var title = Caption(Program.ProductName);
         title.Font = new Font(Font.FontFamily, 18F, FontStyle.Bold);
         title.ForeColor = Color.White;
         header.Controls.Add(title, 0, 0);
-        var base64 = Flow();
+        var headerTools = Flow();
         // Right to left puts the first button added at the far right, and the pin box ends up
         // leftmost.
-        base64.FlowDirection = FlowDirection.RightToLeft;
-        base64.Controls.Add(ActionButton("载入示例", () => SetExample()));
-        base64.Controls.Add(ActionButton("打开图片", OpenImage));
-        base64.Controls.Add(ActionButton("图片加解密", OpenImageProtection));
-        base64.Controls.Add(CreateImageTools());
-        base64.Controls.Add(CreateViewTools());
+        headerTools.FlowDirection = FlowDirection.RightToLeft;
+        headerTools.Controls.Add(ActionButton("载入示例", () => SetExample()));
+        headerTools.Controls.Add(ActionButton("打开图片", OpenImage));
+        headerTools.Controls.Add(ActionButton("图片加解密", OpenImageProtection));
+        headerTools.Controls.Add(CreateImageTools());
+        headerTools.Controls.Add(CreateViewTools());
         var pin = new CheckBox
         {
             Text = "置顶",
@@ -48,8 +48,8 @@ internal sealed partial class WorkbenchForm : Form
             Margin = new Padding(0, 8, 12, 0)
         };
         pin.CheckedChanged += (_, _) => TopMost = pin.Checked;
-        base64.Controls.Add(pin);
-        header.Controls.Add(base64, 1, 0);
+        headerTools.Controls.Add(pin);
+        header.Controls.Add(headerTools, 1, 0);
         page.Controls.Add(header, 0, 0);
 
         var target = Flow();

@@ -51,7 +51,7 @@ internal sealed partial class WorkbenchForm : Form
             MinimizeBox = false;
             BackColor = Paper;
             ForeColor = Ink;
-            ClientSize = new Size(HotkeyMessage, 506);
+            ClientSize = new Size(786, 506);
             MinimumSize = new Size(660, 430);
             mode = Choice("搜索类型", "单色全部命中", "多点找色", "多模板找图", "找字全部命中");
             // These items are cast by index to SearchDirection in Run, so their order must match
@@ -330,9 +330,9 @@ internal sealed partial class WorkbenchForm : Form
                 {
                     // Only template hits have a size. The other modes pass null, which leaves the
                     // width and height cells blank.
-                    var point = hit.Area; return new SearchHit(new Point(point.X, point.Y), hit.Index,
+                    var bounds = hit.Area; return new SearchHit(new Point(bounds.X, bounds.Y), hit.Index,
                         Path.GetFileName(files[hit.Index]),
-                        new Rectangle(point.X, point.Y, point.Width, point.Height));
+                        new Rectangle(bounds.X, bounds.Y, bounds.Width, bounds.Height));
                 }).ToArray();
             IReadOnlyList<Match> found = type switch
             {

@@ -196,7 +196,7 @@ sealed partial class WorkbenchForm : Form
                     throw new InvalidOperationException("去掉透明像素和四角后没有可找图的内容，请恢复部分像素或扩大选区。");
                 // Indexed by 24-bit RGB value, so its length must cover 0xFFFFFF; it marks every
                 // colour still visible so the key can't collide with content.
-                var used = new bool[MaxImagePixels];
+                var used = new bool[0x1000000];
                 for (var i = 0; i < original.Length; i++)
                     if (!alpha[i]) used[original[i] & 0x00FFFFFF] = true;
                 // Searches from 0xFF00FF upward first, then wraps to the lowest unused colour.

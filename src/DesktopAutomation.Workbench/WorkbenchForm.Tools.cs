@@ -79,12 +79,12 @@ internal sealed partial class WorkbenchForm : Form
         }
         void ReadRecognitionSettings()
         {
-            var expression = colorInput.Text.Trim(); var colorSearch = expression.StartsWith("b@", StringComparison.OrdinalIgnoreCase); var colorValue = colorSearch ? expression[2..].Trim() : expression;
+            var expression = colorInput.Text.Trim(); var backgroundColor = expression.StartsWith("b@", StringComparison.OrdinalIgnoreCase); var colorValue = backgroundColor ? expression[2..].Trim() : expression;
             if (TryReadGrayRule(colorValue, out int trackGray, out int trackTolerance)) { format.SelectedIndex = 2; gray.Value = trackGray; tolerance.Value = trackTolerance; }
             else if (colorValue.Contains('.')) { format.SelectedIndex = 1; }
             else { format.SelectedIndex = 0; }
             color.Text = colorValue; drafts[format.SelectedIndex] = colorValue;
-            background.Checked = colorSearch; similarity.Value = Math.Max(similarity.Minimum, Math.Min(similarity.Maximum, similarityInput.Value)); SyncGrayFromRule(gray, tolerance, false);
+            background.Checked = backgroundColor; similarity.Value = Math.Max(similarity.Minimum, Math.Min(similarity.Maximum, similarityInput.Value)); SyncGrayFromRule(gray, tolerance, false);
         }
     }
 

@@ -244,18 +244,18 @@ sealed partial class WorkbenchForm : Form {
         root.Controls.Add(actions, 0, 2);
         dialog.AcceptButton = lookup;
         dialog.CancelButton = close;
-        var lookUp = new WindowHandleLookup {
+        var handleLookup = new WindowHandleLookup {
             use = use, input = input, hexadecimal = hexadecimal, data = data, owner = this, dialog = dialog
         };
-        input.TextChanged += lookUp.OnInputChanged;
-        hexadecimal.CheckedChanged += lookUp.OnHexadecimalChanged;
-        lookup.Click += lookUp.OnLookUpClick;
-        use.Click += lookUp.OnUseClick;
+        input.TextChanged += handleLookup.OnInputChanged;
+        hexadecimal.CheckedChanged += handleLookup.OnHexadecimalChanged;
+        lookup.Click += handleLookup.OnLookUpClick;
+        use.Click += handleLookup.OnUseClick;
         // The 0x prefix makes the preset parse as hex whatever the checkbox says.
         if (windows.SelectedItem is WindowChoice { Handle: not 0 } current) {
             input.Text = $"0x{(long)current.Handle:X}";
         }
-        lookUp.LookUp();
+        handleLookup.LookUp();
         dialog.ShowDialog(this);
     }
 
