@@ -202,22 +202,22 @@ internal static class ImageProtection
         var fullPath = Path.GetFullPath(path);
         var directory = Path.GetDirectoryName(fullPath) ?? throw new IOException("输出目录无效。");
         var tempPath = Path.Combine(directory, $".{Guid.NewGuid():N}.tmp");
-        bool promoted = false;
+        bool tempExists = false;
         try
         {
             using (var stream = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 // True only while the temp file exists, so a failed CreateNew deletes nothing.
-                promoted = true;
+                tempExists = true;
                 stream.Write(data);
                 stream.Flush(true);
             }
             File.Move(tempPath, fullPath);
-            promoted = false;
+            tempExists = false;
         }
         finally
         {
-            if (promoted)
+            if (tempExists)
                 File.Delete(tempPath);
         }
     }
